@@ -193,7 +193,7 @@ public static partial class Pix
         return p;
     }
 
-    public static void StrokeRR(Graphics g, double x0, double y0, double x1, double y1, double r, Color c, double width)
+    public static void StrokeRR(Graphics g, double x0, double y0, double x1, double y1, double r, Color c, double width = 1)
     {
         float o = (float)width / 2;
         // The end coordinates are inclusive pixels, hence the +1. The path is inset by half the

@@ -246,11 +246,11 @@ namespace Misazo.Art {
         /// Face chooses what fills a Carved panel's interior: nothing, a light parchment, or a
         /// noisy vertical gradient from a to b.
         /// </summary>
-        public enum Face { None, Parch, Grad }
+        public enum Face { None, Parch, Grad, Parchment = Parch, Bottom = Grad }
         /// <summary>
         /// Plaque picks a PlaqueText colour scheme; Wood and WoodHi are handed to WoodText.
         /// </summary>
-        public enum Plaque { Normal, Primary, Danger, Lacquer, Wood, WoodHi }
+        public enum Plaque { Normal, Primary, Danger, Lacquer, Wood, WoodHi, Regular = Normal, Standard = Normal, Accent = Primary, Highlight = Lacquer }
 
         /// <summary>조각 패널: 두께 t 의 사방 프레임(상단빛/하단그늘) + 필요 시 면(양피지/그라데이션).</summary>
         public static Bitmap Carved(int w, int h, int t, Face face, Color a, Color b, Color baseC,
