@@ -273,7 +273,7 @@ public static class CellArt {
         }
         return Pix.Resize(big,S,S);
     }
-    static readonly Dictionary<string,Color> GlowFill=new(){["blue"]=Color.FromArgb(10,50,200),["red"]=Color.FromArgb(220,40,10),["white"]=Color.FromArgb(225,232,245),["purple"]=Color.FromArgb(120,30,200),["orange"]=Color.FromArgb(230,110,10),["jade"]=Color.FromArgb(20,170,140)};
+    public static readonly Dictionary<string,Color> GlowFill=new(){["blue"]=Color.FromArgb(10,50,200),["red"]=Color.FromArgb(220,40,10),["white"]=Color.FromArgb(225,232,245),["purple"]=Color.FromArgb(120,30,200),["orange"]=Color.FromArgb(230,110,10),["jade"]=Color.FromArgb(20,170,140)};
     static readonly Dictionary<string,int> GlowA=new(){["blue"]=70,["red"]=75,["white"]=55,["purple"]=70,["orange"]=65,["jade"]=55};
     static readonly Dictionary<string,Color> StarLine=new(){["blue"]=Color.FromArgb(210,235,255),["red"]=Color.FromArgb(255,225,150),["white"]=Color.White,["purple"]=Color.FromArgb(235,210,255),["orange"]=Color.FromArgb(255,230,190),["jade"]=Color.FromArgb(200,255,235)};
     static readonly Dictionary<string,Color> StarDot=new(){["blue"]=Color.FromArgb(235,245,255),["red"]=Color.FromArgb(255,240,200),["white"]=Color.White,["purple"]=Color.FromArgb(245,230,255),["orange"]=Color.FromArgb(255,240,210),["jade"]=Color.FromArgb(225,255,245)};
