@@ -84,10 +84,11 @@ namespace Windows.Media.Ocr
         readonly string _lang;
         OcrEngine(string lang) => _lang = lang;
 
-        static readonly Dictionary<string, string> Tess = new() { ["ko"] = "kor", ["en"] = "eng" };
+        // 한국어 인식기는 로마자도 읽으므로 kor+eng
+        static readonly Dictionary<string, string> Tess = new() { ["ko"] = "kor+eng", ["en"] = "eng" };
 
         public static OcrEngine? TryCreateFromLanguage(Windows.Globalization.Language l) =>
-            Tess.TryGetValue(l.LanguageTag.Split('-')[0], out var t) && Langs().Contains(t) ? new OcrEngine(t) : null;
+            Tess.TryGetValue(l.LanguageTag.Split('-')[0], out var t) && t.Split('+').All(Langs().Contains) ? new OcrEngine(t) : null;
 
         public static OcrEngine? TryCreateFromUserProfileLanguages() =>
             Langs().Contains("eng") ? new OcrEngine("eng") : null;
