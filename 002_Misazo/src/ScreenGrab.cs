@@ -77,8 +77,8 @@ public sealed class ScreenGrab : IDisposable
 
     private void Free()
     {
+        if (_mdc != 0) DeleteDC(_mdc);             // DC 를 먼저: 골라 넣은 비트맵은 DeleteObject 가 지우지 못한다
         if (_hbm != 0) DeleteObject(_hbm);
-        if (_mdc != 0) DeleteDC(_mdc);
         // Zeroing the handles makes a second Free do nothing and forces the next Grab to rebuild.
         _hbm = _mdc = _bits = 0;
     }
