@@ -1,6 +1,7 @@
 /*
  * Screen readers on pictures drawn from their own templates: MessageReader's chat lines and their
- * end templates, NumberReader's green digits and grouping, FailNum's "N초".
+ * end templates, NumberReader's green digits and grouping, FailNum's "N초" and the OCR stand-in's
+ * FailSeconds on rendered text.
  */
 using Misazo;
 
@@ -54,4 +55,6 @@ public class ReaderTests
         Assert.Null(FailNum.Read(Pics.Num(12345)));
     }
 
+    [Fact]
+    public void OcrReadsSecondsOfRenderedLine() => Assert.Equal(12, Ocr.FailSeconds(Pics.Text("12초 후에")));
 }
