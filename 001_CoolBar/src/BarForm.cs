@@ -4,9 +4,16 @@
  * settings choose. It owns the Engine: a UI timer runs Eng.Tick and redraws each cell from the
  * engine's skill state (cooldown sweep and seconds left, unknown, a ready flash, buff shimmer and
  * debuff time). Log keeps the recent lines in Ring and appends them to a file in cooldown_debug.
+ * Keys come from the low-level keyboard hook (on the hook's thread) and go to the engine, or to
+ * KeyCapture while the settings window waits for a key. A scan thread grabs the chat region every
+ * scan_ms for Eng.SampleFrame and the mana region for Eng.AddMana. With exp_on the experience
+ * region is read every ExpTracker.Every seconds into an ExpTracker; a strip under the cells shows
+ * the experience bar, the hunt's units and rate and ▶ / ■, and a stopped hunt goes to hunt_log.
+ * game_only and bar_game_only follow the foreground program.
  * It reads size, alpha, order, row_order, buff_sep, ult_sep, icon_style, buff_fx, buff_fx_off,
- * dur_off, calc_on and panel_read from the settings tree, can be dragged anywhere, keeps its place
- * under "pos" in config.json, and closes from its own right-click menu.
+ * dur_off, calc_on, panel_read and show_status from the settings tree, can be dragged anywhere,
+ * keeps its place under "pos" in config.json, and opens the settings window or closes from its
+ * own right-click menu.
  */
 using System.Text.Json.Nodes;
 using Misazo;
@@ -35,6 +42,26 @@ internal sealed class BarForm : Form
     private readonly HashSet<int> _cooling = new();
     private HashSet<string> _fxOff = new(), _durOff = new();
     private bool _fx = true;
+    private SettingsForm? _settings;
+    private nint _hook;
+    private volatile bool _closing;
+    private int _ticks;
+    /// <summary>안내 글자 줄 (메시지 창 영역이 없을 때), 없으면 빈 네모</summary>
+    private Rectangle _status;
+    private Point _downAt;           // 누른 곳 (화면 좌표)
+    /// <summary>경험치 줄 (exp_on 일 때), ▶ / ■ 는 그 왼쪽 끝</summary>
+    private Rectangle _expRow;
+    public readonly ExpTracker Exp = new();
+    private double _expT = -99;
+    private string? _expErr;
+    private RgbImage? _manaImg;      // 마지막으로 뜬 마력 칸
+    private readonly ScreenGrab _manaGrab = new();
+    /// <summary>설정 창이 키를 기다리는 동안: 다음 키 이름은 엔진 대신 여기로</summary>
+    public Action<string>? KeyCapture;
+    /// <summary>마력 숫자를 못 읽어 화면을 cooldown_debug 에 저장했음</summary>
+    public bool ManaSnapped;
+    /// <summary>직업마다 따로 두는 설정 (by_job 에 보관)</summary>
+    private static readonly string[] JobKeys = { "skills", "sigs2", "cd_fix", "cd_learn", "panel_names", "gyeok_tpl", "cheom_cd", "name_glyphs" };
 
     public BarForm(Settings cfg)
     {
@@ -47,6 +74,7 @@ internal sealed class BarForm : Form
         BackColor = CellArt.Bg;
         try { Icon = Icon.FromHandle(CellArt.FromB64(CellArt.AppIconB64).GetHicon()); } catch { }
         var menu = new ContextMenuStrip();
+        menu.Items.Add("설정", null, (_, _) => OpenSettings());
         menu.Items.Add("닫기", null, (_, _) => Close());
         ContextMenuStrip = menu;
         Eng = new Engine(cfg)
@@ -54,11 +82,34 @@ internal sealed class BarForm : Form
             Save = () => { lock (_cfg) try { _cfg.SaveFile(); } catch (Exception e) { Log("설정 저장 실패: " + e.Message); } },
             DbgOut = Log,
         };
+        Eng.GameOk = () => !_cfg.GameOnly || _cfg.GameExe.Contains(WinApi.FgExe());
+        Eng.ManaNow = () => ReadMana(out _);
+        Eng.ManaFailSnap = label =>
+        {
+            if (_manaImg is { } img) SaveSnap(img, label);
+            ManaSnapped = true;
+        };
+        Eng.HuntKey = ToggleHunt;
+        Exp.Dbg = Log;
         if (cfg.LoadError != null) Log($"설정 파일을 못 읽음: {cfg.LoadError} (복사본: {cfg.BadCopy ?? "없음"})");
         Relayout();
-        _tick.Tick += (_, _) => { Eng.Tick(); Invalidate(); };
+        _hook = WinApi.HookKeys(OnKey);
+        if (_hook == 0) Log("키보드 훅을 못 걸었음: 스킬 키를 받지 못합니다");
+        new Thread(ScanLoop) { IsBackground = true, Name = "scan" }.Start();
+        _tick.Tick += (_, _) =>
+        {
+            Eng.Tick();
+            if (++_ticks % 10 == 0) GameVisible();
+            ExpTick();
+            Invalidate();
+        };
         _tick.Start();
-        FormClosed += (_, _) => _tick.Stop();
+        FormClosed += (_, _) =>
+        {
+            _closing = true;
+            _tick.Stop();
+            if (_hook != 0) WinApi.Unhook(_hook);
+        };
         // 저장된 자리, 없으면 주 화면 위쪽 가운데
         var scr = Screen.PrimaryScreen.WorkingArea;
         Location = _cfg.Raw["pos"] is JsonArray { Count: 2 } p
@@ -77,6 +128,131 @@ internal sealed class BarForm : Form
             o["hk"]?.GetValue<string>() ?? "", Settings.Num(o["cd"]), o["img"]?.GetValue<string>() ?? "");
     }
 
+    // ── 입력: 키 · 메시지 창 ──
+
+    /// <summary>훅 스레드에서: 키 이름으로 바꿔 엔진에, 설정 창이 키를 기다리면 UI 스레드로 넘긴다</summary>
+    private void OnKey(int vk, bool down)
+    {
+        var n = KeyNames.FromVk(vk);
+        if (!down) { Eng.OnRelease(n); return; }
+        if (KeyCapture != null)
+        {
+            // 조합키 홀로는 다음 키를 기다린다
+            BeginInvoke(() => { if (KeyCapture is { } kc && Eng.CaptureName(n) is string c) kc(c); });
+            return;
+        }
+        Eng.OnPress(n);
+    }
+
+    /// <summary>scan_ms 마다 메시지 창 영역을 떠서 엔진에 넘긴다 (겹치지 않게 한 스레드에서)</summary>
+    private void ScanLoop()
+    {
+        using var sg = new ScreenGrab();
+        string? err = null;
+        while (!_closing)
+        {
+            var t0 = DateTime.UtcNow;
+            if (_cfg.Raw["mana_region"] is JsonArray && ReadMana(out var mt) is long mv) Eng.AddMana(mt, mv);
+            if (_cfg.Region is { } r)
+                try
+                {
+                    Eng.SampleFrame(Eng.Now(), sg.Grab(r[0], r[1], r[2], r[3]));
+                    err = null;
+                }
+                catch (Exception e)
+                {
+                    // 같은 오류는 한 번만 적는다
+                    if (err != e.Message) Log("빠른 화면 읽기 못 씀: " + e.Message);
+                    err = e.Message;
+                }
+            var wait = Math.Max(5, _cfg.ScanMs - (DateTime.UtcNow - t0).TotalMilliseconds);
+            Thread.Sleep((int)wait);
+        }
+    }
+
+    /// <summary>설정의 [x0, y0, x1, y1] 영역</summary>
+    private int[]? Area(string key) => _cfg.Raw[key] is JsonArray { Count: 4 } a ? a.Select(x => (int)Settings.Num(x)).ToArray() : null;
+
+    /// <summary>마력 칸을 떠서 숫자를 읽는다 (읽은 시각 t, 못 읽으면 null)</summary>
+    private long? ReadMana(out double t)
+    {
+        t = Eng.Now();
+        if (Area("mana_region") is not { } r) return null;
+        try
+        {
+            lock (_manaGrab) _manaImg = _manaGrab.Grab(r[0], r[1], r[2], r[3]);
+            return NumberReader.Read(_manaImg);
+        }
+        catch (Exception e)
+        {
+            if (!ManaSnapped) Log("마력 영역 읽기 오류: " + e.Message);
+            ManaSnapped = true;
+            return null;
+        }
+    }
+
+    // ── 경험치 · 사냥 ──
+
+    /// <summary>ExpTracker.Every 마다 경험치 칸을 읽어 넣고, 자동 시작과 쉬는 사냥 끝내기를 본다</summary>
+    private void ExpTick()
+    {
+        double now = Eng.Now();
+        if (_expRow.Height == 0 || now - _expT < ExpTracker.Every || Area("exp_region") is not { } r) return;
+        _expT = now;
+        long? v;
+        try { using var sg = new ScreenGrab(); v = NumberReader.Read(sg.Grab(r[0], r[1], r[2], r[3])); _expErr = null; }
+        catch (Exception e)
+        {
+            if (_expErr != e.Message) Log("경험치 영역 읽기 오류: " + e.Message);
+            _expErr = e.Message;
+            return;
+        }
+        Exp.MassT = Eng.LastFloodT;
+        Exp.SkillT = Eng.LastSkillKey;
+        var res = Exp.Feed(v, now);
+        // 자동 시작: 사냥 중이 아닐 때 경험치가 오르면
+        if (Exp.HuntNow == null && res is { Gain: > 0 } && Settings.Bool(_cfg.Raw, "hunt_auto", true))
+        {
+            Exp.Start(now, res);
+            Log("사냥 자동 시작 (경험치가 오름)");
+        }
+        if (Exp.HuntNow is { } h && now - h.Last >= ExpTracker.Idle) StopHunt(h.Last, "쉬는 시간이 길어 사냥 끝");
+    }
+
+    /// <summary>▶ / ■ 와 사냥 단축키</summary>
+    private void ToggleHunt()
+    {
+        if (Exp.HuntNow != null) StopHunt(Eng.Now(), "사냥 끝");
+        else { Exp.Start(Eng.Now()); Log("사냥 시작"); }
+        Invalidate();
+    }
+
+    /// <summary>사냥을 끝내 hunt_log 에 적는다 (최근 HuntLogMax 개)</summary>
+    private void StopHunt(double t, string why)
+    {
+        if (Exp.Stop(t) is not { } h) return;
+        var log = _cfg.Raw["hunt_log"] as JsonArray ?? (JsonArray)(_cfg.Raw["hunt_log"] = new JsonArray());
+        log.Add(new JsonObject
+        {
+            ["end"] = DateTime.Now.ToString("MM-dd HH:mm"), ["active"] = Math.Round(h.ActiveNow),
+            ["gained"] = h.Gained, ["conv"] = h.Conv,
+            ["rate"] = h.ActiveNow > 0 ? Math.Round(h.Gained * 3600.0 / h.ActiveNow) : 0,
+        });
+        while (log.Count > ExpTracker.HuntLogMax) log.RemoveAt(0);
+        Log($"{why}: {ExpTracker.FmtHms(h.ActiveNow)} · {ExpTracker.FmtExp(h.Gained, true)} · 십억경 {h.Conv}개");
+        Eng.Save();
+        _settings?.HuntLogChanged();
+    }
+
+    /// <summary>bar_game_only: 게임(또는 이 프로그램)이 맨 앞이 아니면 바를 숨긴다</summary>
+    private void GameVisible()
+    {
+        var fg = WinApi.FgExe();
+        bool show = !Settings.Bool(_cfg.Raw, "bar_game_only", true) || fg == "" || _cfg.GameExe.Contains(fg)
+            || fg == (System.Diagnostics.Process.GetCurrentProcess().ProcessName + ".exe").ToLowerInvariant();
+        if (show != Visible) Visible = show;
+    }
+
     /// <summary>기록 한 줄: Ring 에 시각과 함께 두고 기록 파일에 붙인다 (어느 스레드에서나)</summary>
     public void Log(string msg)
     {
@@ -92,6 +268,165 @@ internal sealed class BarForm : Form
             }
             catch { }
         }
+    }
+
+    /// <summary>설정 창을 연다 (하나만, tab 이 있으면 그 탭으로)</summary>
+    public void OpenSettings(string? tab = null)
+    {
+        if (_settings is not { IsDisposed: false }) { _settings = new SettingsForm(this, _cfg); _settings.Show(); }
+        else _settings.Activate();
+        if (tab != null) _settings.ShowTab(tab);
+    }
+
+    public void SettingsClosed()
+    {
+        _settings = null;
+        KeyCapture = null;
+    }
+
+    /// <summary>직업 바꾸기: 떠나는 직업의 설정은 by_job 에 두고, 오는 직업 것(없으면 jobs.json 기본 스킬)을 꺼낸다</summary>
+    public void SwitchJob(string job)
+    {
+        var raw = _cfg.Raw;
+        var old = _cfg.Job;
+        if (job == old) return;
+        var by = raw["by_job"] as JsonObject ?? (JsonObject)(raw["by_job"] = new JsonObject());
+        var keep = new JsonObject();
+        foreach (var k in JobKeys)
+            if (raw[k] is JsonNode n) { raw.Remove(k); keep[k] = n; }
+        by[old] = keep;
+        if (by[job] is JsonObject back)
+            foreach (var (k, v) in back.ToList()) { back.Remove(k); raw[k] = v; }
+        raw["job"] = job;
+        if (raw["skills"] is not JsonArray)
+            raw["skills"] = (Rules.Root["jobs"]?[job]?["default"] as JsonArray)?.DeepClone() ?? new JsonArray();
+        Log($"직업 바꿈: {old} → {job}");
+        Eng.LoadFromCfg();
+        Eng.PendingList.Clear();
+        ApplySettings();
+    }
+
+    /// <summary>화면 그림을 cooldown_debug 에 PNG 로 저장</summary>
+    public void SaveSnap(RgbImage img, string label)
+    {
+        try
+        {
+            Directory.CreateDirectory(DebugDir);
+            var path = Path.Combine(DebugDir, $"{label}_{DateTime.Now:yyyyMMdd_HHmmss}.png");
+            File.WriteAllBytes(path, SnapBundle.Png(img));
+            Log($"화면 저장: {Path.GetFileName(path)}");
+        }
+        catch (Exception e) { Log("화면 저장 실패: " + e.Message); }
+    }
+
+    // ── 영역 지정 ──
+
+    public void PickRegion(Form owner, Action done) => Pick(owner, "메시지 창 영역", r =>
+    {
+        _cfg.Region = [r.Left, r.Top, r.Right, r.Bottom];
+        Eng.ForgetFrame();
+        Relayout();
+        done();
+    });
+
+    public void PickManaRegion(Form owner, Action done) => Pick(owner, "마력 숫자 영역", r =>
+    {
+        _cfg.Raw["mana_region"] = new JsonArray(r.Left, r.Top, r.Right, r.Bottom);
+        ManaSnapped = false;
+        done();
+    });
+
+    public void PickExpRegion(Form owner, Action done) => Pick(owner, "경험치 숫자 영역", r =>
+    {
+        _cfg.Raw["exp_region"] = new JsonArray(r.Left, r.Top, r.Right, r.Bottom);
+        _cfg.Raw["exp_on"] = true;
+        Exp.ResetRead();
+        Relayout();
+        done();
+    });
+
+    /// <summary>게임 단축키 창을 영역으로 골라 그 부분 화면을 넘긴다</summary>
+    public void PickHotkeys(Form owner, Action<RgbImage> done) => Pick(owner, "단축키 창", r =>
+    {
+        RgbImage img;
+        try { using var sg = new ScreenGrab(); img = sg.Grab(r.Left, r.Top, r.Right, r.Bottom); }
+        catch (Exception e) { Log("단축키 창 화면 읽기 실패: " + e.Message); return; }
+        done(img);
+    }, false);
+
+    /// <summary>
+    /// Shows a screen-wide overlay over a still of the screen (a dark veil when the screen can't
+    /// be grabbed) and lets the user drag a rectangle; Escape or a click without a drag cancels.
+    /// The owner is hidden meanwhile. A picked region is saved before pick runs, unless save is
+    /// false.
+    /// </summary>
+    private void Pick(Form owner, string what, Action<Rectangle> pick, bool save = true)
+    {
+        var vs = SystemInformation.VirtualScreen;
+        owner.Hide();
+        Hide();
+        Bitmap? still = null;
+        try { using var sg = new ScreenGrab(); using var ms = new MemoryStream(SnapBundle.Png(sg.Grab(vs.Left, vs.Top, vs.Right, vs.Bottom))); still = new Bitmap(ms); }
+        catch (Exception e) { Log("화면 읽기 실패 (영역 지정): " + e.Message); }
+        var f = new RegionPick(vs, still, what + "을 끌어서 지정하세요 (Esc 취소)");
+        f.FormClosed += (_, _) =>
+        {
+            still?.Dispose();
+            Show();
+            owner.Show();
+            if (f.Picked is not { } r) return;
+            Log($"{what} 지정: {r.Left},{r.Top} ~ {r.Right},{r.Bottom}");
+            pick(r);
+            if (save) Eng.Save();
+        };
+        f.Show();
+    }
+
+    /// <summary>화면 전체를 덮고 끌어서 네모를 고르는 창</summary>
+    private sealed class RegionPick : Form
+    {
+        private readonly string _hint;
+        private Point? _a, _b;
+        public Rectangle? Picked;
+
+        public RegionPick(Rectangle vs, Bitmap? still, string hint)
+        {
+            _hint = hint;
+            FormBorderStyle = FormBorderStyle.None;
+            StartPosition = FormStartPosition.Manual;
+            Bounds = vs;
+            TopMost = true;
+            ShowInTaskbar = false;
+            DoubleBuffered = true;
+            KeyPreview = true;
+            Cursor = Cursors.Cross;
+            BackColor = Color.FromArgb(20, 20, 24);
+            if (still != null) BackgroundImage = still;
+            else Opacity = 0.4;
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            var g = e.Graphics;
+            using (var hb = new SolidBrush(Color.FromArgb(200, 20, 10, 4))) g.FillRectangle(hb, 0, 0, Width, 34);
+            using (var f = new Font(Pix.UiFamilyName, 12, FontStyle.Bold)) TextRenderer.DrawText(g, _hint, f, new Point(12, 7), CellArt.GoldL);
+            if (Sel() is { } r) using (var p = new Pen(Color.FromArgb(255, 90, 40), 2)) g.DrawRectangle(p, r);
+        }
+
+        private Rectangle? Sel() => _a is { } a && _b is { } b
+            ? Rectangle.FromLTRB(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Max(a.X, b.X), Math.Max(a.Y, b.Y)) : null;
+
+        protected override void OnMouseDown(MouseEventArgs e) { _a = _b = e.Location; Invalidate(); }
+        protected override void OnMouseMove(MouseEventArgs e) { if (_a != null && e.Button == MouseButtons.Left) { _b = e.Location; Invalidate(); } }
+        protected override void OnMouseUp(MouseEventArgs e)
+        {
+            _b = e.Location;
+            // 창 좌표 → 화면 좌표
+            if (Sel() is { Width: > 3, Height: > 3 } r) Picked = new Rectangle(r.X + Left, r.Y + Top, r.Width, r.Height);
+            Close();
+        }
+        protected override void OnKeyDown(KeyEventArgs e) { if (e.KeyCode == Keys.Escape) Close(); }
     }
 
     /// <summary>설정을 저장하고 바뀐 값을 모두 바로 쓴다 (엔진 스킬·계산·패널, 바 모양)</summary>
@@ -123,7 +458,10 @@ internal sealed class BarForm : Form
         foreach (var b in _cells.Values) b.Dispose();
         _cells.Clear();
         _readyT.Clear(); _cooling.Clear();
-        ClientSize = new Size(Math.Max(z, _lay.W), Math.Max(z / 2, _lay.H));
+        // 메시지 창 영역을 지정하지 않았을 때 안내 글자
+        _status = Settings.Bool(raw, "show_status", true) && _cfg.Region == null ? new Rectangle(0, _lay.H, Math.Max(z, _lay.W), 18) : Rectangle.Empty;
+        _expRow = Settings.Bool(raw, "exp_on", false) ? new Rectangle(0, _lay.H + _status.Height, Math.Max(z, _lay.W), 20) : Rectangle.Empty;
+        ClientSize = new Size(Math.Max(z, _lay.W), Math.Max(z / 2, _lay.H) + _status.Height + _expRow.Height);
         Opacity = Math.Clamp(Settings.Num(raw["alpha"], 0.95), 0.2, 1.0);
         Invalidate();
     }
@@ -140,6 +478,23 @@ internal sealed class BarForm : Form
                 Pix.Outlined(g, it.R.X + it.R.Width / 2.0, it.R.Y + it.R.Height / 2.0, "버프", it.R.Height * 0.8, CellArt.GoldL, Color.Black, 1);
             }
         }
+        if (_status.Height > 0)
+            Pix.Outlined(g, _status.X + _status.Width / 2.0, _status.Y + _status.Height / 2.0, "메시지 창 영역을 지정하세요 (누르면 설정)", 11, CellArt.GoldL, Color.Black, 1);
+        if (_expRow.Height > 0) DrawExp(g, _expRow);
+    }
+
+    /// <summary>경험치 줄: ▶ / ■, 40억까지 채우는 막대, 이번 사냥 십억경 개수와 시간당 경험치</summary>
+    private void DrawExp(Graphics g, Rectangle r)
+    {
+        var h = Exp.HuntNow;
+        Pix.Outlined(g, r.X + 12, r.Y + r.Height / 2.0, h == null ? "▶" : "■", 14, h == null ? CellArt.GoldL : Color.FromArgb(255, 110, 90), Color.Black, 1);
+        var bar = new Rectangle(r.X + 24, r.Y + 4, r.Width - 30, r.Height - 8);
+        using (var b = new SolidBrush(Color.FromArgb(60, 40, 20))) g.FillRectangle(b, bar);
+        double f = Math.Clamp((Exp.Cur ?? 0) / (double)ExpTracker.Cap, 0, 1);
+        using (var b = new SolidBrush(CellArt.Gold)) g.FillRectangle(b, bar.X, bar.Y, (int)(bar.Width * f), bar.Height);
+        var t = Exp.Cur is long c ? ExpTracker.FmtExp(c) : "경험치 못 읽음";
+        if (h != null) t += $" · 십억경 {h.Conv}개 · {ExpTracker.FmtExp(Exp.Rate(Eng.Now()))}/시간";
+        Pix.Outlined(g, bar.X + bar.Width / 2.0, r.Y + r.Height / 2.0, t, 11, Color.White, Color.Black, 1);
     }
 
     /// <summary>
@@ -193,7 +548,7 @@ internal sealed class BarForm : Form
 
     protected override void OnMouseDown(MouseEventArgs e)
     {
-        if (e.Button == MouseButtons.Left) _grab = e.Location;
+        if (e.Button == MouseButtons.Left) { _grab = e.Location; _downAt = Cursor.Position; }
         base.OnMouseDown(e);
     }
 
@@ -208,6 +563,9 @@ internal sealed class BarForm : Form
         if (_grab != null && e.Button == MouseButtons.Left)
         {
             _grab = null;
+            // 움직이지 않고 안내 글자를 누르면 게임 연동 탭으로
+            if (Cursor.Position == _downAt && _status.Contains(e.Location)) { OpenSettings("game"); return; }
+            if (Cursor.Position == _downAt && _expRow.Contains(e.Location) && e.X < 24) { ToggleHunt(); return; }
             _cfg.Raw["pos"] = new JsonArray(Left, Top);
             try { _cfg.SaveFile(); } catch { }
         }

@@ -1717,7 +1717,7 @@ internal sealed class SettingsForm : Form
             if (rows.Count >= maxLines) break;
         }
         // Point size converted to pixels. At K=1 and 96 dpi, 9 × 96 / 72 = 12 px.
-        float ps = Math.Max(7, (int)Math.Round(9 * K)) * DeviceDpi / 72f;
+        float ps = Math.Max(7, (int)Math.Round(9 * K)) * g.DpiX / 72f;
         using var mono = new Font("Consolas", ps, GraphicsUnit.Pixel);
         using var fb = new Font("Malgun Gothic", ps, FontStyle.Bold, GraphicsUnit.Pixel);
         using var fr = new Font("Malgun Gothic", ps, GraphicsUnit.Pixel);

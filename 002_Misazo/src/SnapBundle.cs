@@ -72,7 +72,7 @@ public static class SnapBundle
     }
 
     /// <summary>RGB 그림 → PNG 바이트</summary>
-    static byte[] Png(RgbImage img)
+    public static byte[] Png(RgbImage img)
     {
         using var bmp = new Bitmap(Math.Max(1, img.Width), Math.Max(1, img.Height), PixelFormat.Format24bppRgb);
         var d = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
