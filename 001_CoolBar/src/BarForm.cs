@@ -9,7 +9,10 @@
  * scan_ms for Eng.SampleFrame and the mana region for Eng.AddMana. With exp_on the experience
  * region is read every ExpTracker.Every seconds into an ExpTracker; a strip under the cells shows
  * the experience bar, the hunt's units and rate and ▶ / ■, and a stopped hunt goes to hunt_log.
- * game_only and bar_game_only follow the foreground program.
+ * With panel_read a panel thread reads the game window's own cooldown panel for the engine.
+ * game_only and bar_game_only follow the foreground program. ProblemSnap gets the bar's frames,
+ * lines, experience pictures and log lines and sends its reports through a SnapSender; with
+ * telemetry on, statistics go now and then and at exit; the update check runs at start.
  * It reads size, alpha, order, row_order, buff_sep, ult_sep, icon_style, buff_fx, buff_fx_off,
  * dur_off, calc_on, panel_read and show_status from the settings tree, can be dragged anywhere,
  * keeps its place under "pos" in config.json, and opens the settings window or closes from its
@@ -91,24 +94,51 @@ internal sealed class BarForm : Form
         };
         Eng.HuntKey = ToggleHunt;
         Exp.Dbg = Log;
+        // 문제 스냅: 바의 화면·줄·기록을 모으고, 보내기는 cooldown_debug/snaps 를 거친다
+        Eng.OnLine = (t, crop, li) => ProblemSnap.Ring.Line(t, crop, li.Kind ?? "", li.Scores, "");
+        ProblemSnap.Cfg = () => _cfg.Raw;
+        ProblemSnap.Save = Eng.Save;
+        ProblemSnap.Now = () => Eng.Now();
+        ProblemSnap.GameOk = () => Eng.GameOk();
+        ProblemSnap.LastChatKey = () => Eng.LastTxt;
+        ProblemSnap.Context = () =>
+        {
+            long mana;
+            lock (Eng.ManaLock) mana = Eng.ManaHist.Count > 0 ? Eng.ManaHist[^1].V : 0;
+            return new SnapBundle.Ctx(_cfg.Job, string.Join(",", _cfg.Region ?? []), _cfg.ScanMs, mana, Exp.Cur ?? 0,
+                Eng.Skills.GroupBy(k => k.N).ToDictionary(g => g.Key, g => Math.Max(0, Math.Round(g.First().Until - Eng.Now(), 1))));
+        };
+        var snaps = new SnapSender(Path.Combine(DebugDir, "snaps"), () => _cfg.Raw, Updater.AppVersion);
+        ProblemSnap.Out = (zip, kind, skill) => snaps.Enqueue(zip, kind, skill ?? "");
         if (cfg.LoadError != null) Log($"설정 파일을 못 읽음: {cfg.LoadError} (복사본: {cfg.BadCopy ?? "없음"})");
+        // 제보·통계에 쓰는 익명 번호 (한 번 만든다)
+        if (cfg.Raw["iid"] == null) cfg.Raw["iid"] = Guid.NewGuid().ToString("N");
+        Updater.UseUrls(cfg.Raw);
         Relayout();
+        Eng.LoadPanelNames();
         _hook = WinApi.HookKeys(OnKey);
         if (_hook == 0) Log("키보드 훅을 못 걸었음: 스킬 키를 받지 못합니다");
         new Thread(ScanLoop) { IsBackground = true, Name = "scan" }.Start();
+        new Thread(PanelLoop) { IsBackground = true, Name = "panel" }.Start();
+        ThreadPool.QueueUserWorkItem(_ => snaps.Retry());
         _tick.Tick += (_, _) =>
         {
             Eng.Tick();
+            ProblemSnap.Tick(Eng.Now());
             if (++_ticks % 10 == 0) GameVisible();
+            // 통계는 10분마다
+            if (_ticks % 12000 == 0) ThreadPool.QueueUserWorkItem(_ => Telemetry.Send(_cfg.Raw));
             ExpTick();
             Invalidate();
         };
         _tick.Start();
+        Shown += (_, _) => BeginInvoke(FirstRun);
         FormClosed += (_, _) =>
         {
             _closing = true;
             _tick.Stop();
             if (_hook != 0) WinApi.Unhook(_hook);
+            Task.Run(() => Telemetry.Send(_cfg.Raw, 3)).Wait(4000);
         };
         // 저장된 자리, 없으면 주 화면 위쪽 가운데
         var scr = Screen.PrimaryScreen.WorkingArea;
@@ -156,13 +186,16 @@ internal sealed class BarForm : Form
             if (_cfg.Region is { } r)
                 try
                 {
-                    Eng.SampleFrame(Eng.Now(), sg.Grab(r[0], r[1], r[2], r[3]));
+                    var t = Eng.Now();
+                    var img = sg.Grab(r[0], r[1], r[2], r[3]);
+                    ProblemSnap.Ring.Frame(t, img);
+                    Eng.SampleFrame(t, img);
                     err = null;
                 }
                 catch (Exception e)
                 {
                     // 같은 오류는 한 번만 적는다
-                    if (err != e.Message) Log("빠른 화면 읽기 못 씀: " + e.Message);
+                    if (err != e.Message) Err("빠른 화면 읽기 못 씀: " + e.Message);
                     err = e.Message;
                 }
             var wait = Math.Max(5, _cfg.ScanMs - (DateTime.UtcNow - t0).TotalMilliseconds);
@@ -185,7 +218,7 @@ internal sealed class BarForm : Form
         }
         catch (Exception e)
         {
-            if (!ManaSnapped) Log("마력 영역 읽기 오류: " + e.Message);
+            if (!ManaSnapped) Err("마력 영역 읽기 오류: " + e.Message);
             ManaSnapped = true;
             return null;
         }
@@ -200,7 +233,14 @@ internal sealed class BarForm : Form
         if (_expRow.Height == 0 || now - _expT < ExpTracker.Every || Area("exp_region") is not { } r) return;
         _expT = now;
         long? v;
-        try { using var sg = new ScreenGrab(); v = NumberReader.Read(sg.Grab(r[0], r[1], r[2], r[3])); _expErr = null; }
+        try
+        {
+            using var sg = new ScreenGrab();
+            var img = sg.Grab(r[0], r[1], r[2], r[3]);
+            v = NumberReader.Read(img);
+            ProblemSnap.Ring.ExpFrame(now, img, v);
+            _expErr = null;
+        }
         catch (Exception e)
         {
             if (_expErr != e.Message) Log("경험치 영역 읽기 오류: " + e.Message);
@@ -244,6 +284,62 @@ internal sealed class BarForm : Form
         _settings?.HuntLogChanged();
     }
 
+    /// <summary>게임 창 왼쪽 위의 쿨타임 패널을 읽어 엔진에 넘긴다 (panel_read 일 때, 게임 창이 맨 앞일 때만)</summary>
+    private void PanelLoop()
+    {
+        using var sg = new ScreenGrab();
+        string? err = null;
+        while (!_closing)
+        {
+            Thread.Sleep(150);
+            if (!Eng.PanelOn || !_cfg.GameExe.Contains(WinApi.FgExe()) || WinApi.FgRect() is not { } g) continue;
+            try
+            {
+                var t = Eng.Now();
+                var img = sg.Grab(g.X, g.Y, g.X + Math.Min(g.Width, 400), g.Y + Math.Min(g.Height, 300));
+                Eng.Q.Enqueue(("panel", t, PanelReader.Read(img, Eng.PanelNamesCopy())));
+                err = null;
+            }
+            catch (Exception e)
+            {
+                if (err != e.Message) Err("게임 패널 못 읽음: " + e.Message);
+                err = e.Message;
+            }
+        }
+    }
+
+    /// <summary>처음 한 번: 통계·문제 화면 보내기를 묻고, 새 버전을 확인한다</summary>
+    private void FirstRun()
+    {
+        var raw = _cfg.Raw;
+        if (!Settings.Bool(raw, "tele_asked", false))
+        {
+            bool yes = MessageBox.Show(this, "판정이 맞았는지·틀렸는지 횟수만 익명으로 보내 판정 고치기에 쓸까요?\n(화면·채팅·캐릭터 이름은 보내지 않습니다. 설정에서 바꿀 수 있습니다)",
+                "익명 사용 통계", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
+            raw["telemetry"] = yes; raw["tele_asked"] = true;
+            _settings?.TeleAnswered(yes);
+        }
+        if (!Settings.Bool(raw, "snap_asked", false))
+        {
+            bool yes = MessageBox.Show(this, "판정이 어긋난 순간의 상태창 그림(앞뒤 5초)을 보내 판정 고치기에 쓸까요?\n(다른 분의 채팅이 섞일 수 있고, 30일 뒤 지웁니다. 설정에서 바꿀 수 있습니다)",
+                "문제 화면 보내기", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
+            raw["snap_send"] = yes; raw["snap_asked"] = true;
+            _settings?.SnapAnswered(yes);
+        }
+        Eng.Save();
+        ThreadPool.QueueUserWorkItem(_ => Updater.Check(raw, Application.ExecutablePath,
+            v => (bool)Invoke(() => MessageBox.Show(this, $"새 버전 {v} 이 있습니다 (지금 {Updater.AppVersion}). 받아서 바꿀까요?", "업데이트",
+                MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes),
+            Err, () => BeginInvoke(() => { Application.Restart(); Close(); })));
+    }
+
+    /// <summary>바의 오류 줄: 통계에도 한 번 남긴다</summary>
+    private void Err(string msg)
+    {
+        Telemetry.Note(msg);
+        Log(msg);
+    }
+
     /// <summary>bar_game_only: 게임(또는 이 프로그램)이 맨 앞이 아니면 바를 숨긴다</summary>
     private void GameVisible()
     {
@@ -257,6 +353,7 @@ internal sealed class BarForm : Form
     public void Log(string msg)
     {
         var now = DateTime.Now;
+        ProblemSnap.Ring.Log(Eng.Now(), JsonValue.Create(msg)!.ToJsonString());
         lock (_ring)
         {
             _ring.Add((now, msg));
@@ -302,6 +399,7 @@ internal sealed class BarForm : Form
             raw["skills"] = (Rules.Root["jobs"]?[job]?["default"] as JsonArray)?.DeepClone() ?? new JsonArray();
         Log($"직업 바꿈: {old} → {job}");
         Eng.LoadFromCfg();
+        Eng.LoadPanelNames();
         Eng.PendingList.Clear();
         ApplySettings();
     }
@@ -365,6 +463,9 @@ internal sealed class BarForm : Form
         var vs = SystemInformation.VirtualScreen;
         owner.Hide();
         Hide();
+        // 숨긴 창이 화면에서 빠진 뒤에 뜬다
+        Application.DoEvents();
+        Thread.Sleep(200);
         Bitmap? still = null;
         try { using var sg = new ScreenGrab(); using var ms = new MemoryStream(SnapBundle.Png(sg.Grab(vs.Left, vs.Top, vs.Right, vs.Bottom))); still = new Bitmap(ms); }
         catch (Exception e) { Log("화면 읽기 실패 (영역 지정): " + e.Message); }
