@@ -56,7 +56,7 @@ internal sealed class BarForm : Form
     private Rectangle _expRow;
     public readonly ExpTracker Exp = new();
     private double _expT = -99;
-    private string? _expErr;
+    private string? _expErr, _manaErr;
     private RgbImage? _manaImg;      // 마지막으로 뜬 마력 칸
     private readonly ScreenGrab _manaGrab = new();
     /// <summary>설정 창이 키를 기다리는 동안: 다음 키 이름은 엔진 대신 여기로</summary>
@@ -147,17 +147,6 @@ internal sealed class BarForm : Form
             : new Point(scr.X + (scr.Width - Width) / 2, scr.Y + 40);
     }
 
-    /// <summary>스킬 그림 재료 (색은 "c" 세 숫자, 없으면 회색)</summary>
-    private static SkillLook Look(JsonObject o)
-    {
-        var n = o["n"]?.GetValue<string>() ?? "";
-        var c = Color.FromArgb(90, 90, 90);
-        if (o["c"] is JsonArray ca && ca.Count == 3)
-            c = Color.FromArgb((int)Settings.Num(ca[0]), (int)Settings.Num(ca[1]), (int)Settings.Num(ca[2]));
-        return new(n, o["g"]?.GetValue<string>() ?? (n.Length > 0 ? n[..1] : ""), c,
-            o["hk"]?.GetValue<string>() ?? "", Settings.Num(o["cd"]), o["img"]?.GetValue<string>() ?? "");
-    }
-
     // ── 입력: 키 · 메시지 창 ──
 
     /// <summary>훅 스레드에서: 키 이름으로 바꿔 엔진에, 설정 창이 키를 기다리면 UI 스레드로 넘긴다</summary>
@@ -214,12 +203,14 @@ internal sealed class BarForm : Form
         try
         {
             lock (_manaGrab) _manaImg = _manaGrab.Grab(r[0], r[1], r[2], r[3]);
+            _manaErr = null;
             return NumberReader.Read(_manaImg);
         }
         catch (Exception e)
         {
-            if (!ManaSnapped) Err("마력 영역 읽기 오류: " + e.Message);
-            ManaSnapped = true;
+            // 같은 오류는 한 번만 적는다
+            if (_manaErr != e.Message) Err("마력 영역 읽기 오류: " + e.Message);
+            _manaErr = e.Message;
             return null;
         }
     }
@@ -553,7 +544,7 @@ internal sealed class BarForm : Form
         var rowOrd = (raw["row_order"] as JsonObject)?[_cfg.Job] is JsonArray a
             ? a.Select(x => x?.GetValue<string>() ?? "").ToList() : new List<string>();
         var buffs = new Rules(_cfg.Job).Buff.Keys.ToHashSet();
-        _lay = BarLayout.Build(_sk.Select(o => { var l = Look(o); return (l.N, l.Cd, l.Hk); }).ToList(),
+        _lay = BarLayout.Build(_sk.Select(o => { var l = SettingsForm.Look(o); return (l.N, l.Cd, l.Hk); }).ToList(),
             raw["order"]?.GetValue<string>() ?? "", rowOrd, z,
             Settings.Bool(raw, "buff_sep", true), Settings.Bool(raw, "ult_sep", true), buffs);
         foreach (var b in _cells.Values) b.Dispose();
@@ -606,7 +597,7 @@ internal sealed class BarForm : Form
     private void DrawCell(Graphics g, int i, Rectangle r)
     {
         double now = Eng.Now();
-        var look = Look(_sk[i]);
+        var look = SettingsForm.Look(_sk[i]);
         var sk = i < Eng.Skills.Count && Eng.Skills[i].N == look.N ? Eng.Skills[i] : null;
         bool unk = sk?.Unk == true, cool = sk != null && (unk || sk.Until > now);
         int z = r.Width;

@@ -482,7 +482,7 @@ internal sealed class SettingsForm : Form
     /// Builds the drawing description of a skill row. The colour falls back to grey unless "c"
     /// holds exactly three numbers, and the glyph falls back to the name's first character.
     /// </summary>
-    private Misazo.Art.SkillLook Look(JsonObject o)
+    internal static Misazo.Art.SkillLook Look(JsonObject o)
     {
         var n = N(o);
         var c = Color.FromArgb(90, 90, 90);
