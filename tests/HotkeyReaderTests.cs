@@ -5,33 +5,12 @@ public class HotkeyReaderTests
 {
     static readonly List<string> Names = ["파력무참진", "진백호령", "일격", "돌진", "위압"];
 
-    /// <summary>단축키 창 그림: 머리글 '마법 이름' · '주 키' 아래 줄마다 이름과 키 (마지막 줄은 키 없음)</summary>
-    static RgbImage Window()
-    {
-        (string, string)[] rows = [("파력무참진", "Shift+5"), ("진백호령", "Q"), ("일격", "F1"), ("돌진", "")];
-        using var bmp = new Bitmap(560, 80 + rows.Length * 56);
-        using (var g = Graphics.FromImage(bmp))
-        using (var font = new Font("Noto Sans CJK KR", 30, GraphicsUnit.Pixel))
-        using (var ink = new SolidBrush(Color.FromArgb(40, 30, 20)))
-        {
-            g.Clear(Color.FromArgb(236, 226, 204));
-            g.DrawString("마법 이름", font, ink, 20, 12);
-            g.DrawString("주 키", font, ink, 360, 12);
-            for (int i = 0; i < rows.Length; i++)
-            {
-                g.DrawString(rows[i].Item1, font, ink, 20, 80 + i * 56);
-                g.DrawString(rows[i].Item2, font, ink, 360, 80 + i * 56);
-            }
-        }
-        return RgbImage.FromBitmap(bmp);
-    }
-
     static string Pairs(HotkeyReader.Result r) => string.Join(" ", r.Rows.Select(x => x.Name + "=" + x.Key));
 
     [Fact]
     public void ReadsWindowByOcr()
     {
-        var img = Window();
+        var img = Pics.HotkeyWindow();
         var words = HotkeyReader.OcrWords(img);
         var res = HotkeyReader.Read(img, Names, words, null, null);
         Assert.Equal("파력무참진=Shift+5 진백호령=Q 일격=f1 돌진=", Pairs(res));
@@ -46,7 +25,7 @@ public class HotkeyReaderTests
     [Fact]
     public void ReadsWindowByLearnedLooksWithoutOcr()
     {
-        var img = Window();
+        var img = Pics.HotkeyWindow();
         var first = HotkeyReader.Read(img, Names, HotkeyReader.OcrWords(img), null, null);
         // 설정에 남기는 모양 (이름 → PNG base64) 그대로
         var kg = new JsonObject(); var ng = new JsonObject();
@@ -62,7 +41,7 @@ public class HotkeyReaderTests
     [Fact]
     public void OcrStripReadsOneTextPerGlyph()
     {
-        var img = Window();
+        var img = Pics.HotkeyWindow();
         var glyphs = HotkeyReader.Read(img, Names, HotkeyReader.OcrWords(img), null, null).Rows.Where(r => r.Glyph != null).Select(r => r.Glyph!).ToList();
         Assert.Equal(["Shift+5", "Q", "f1"], HotkeyReader.OcrStrip(glyphs).Select(HotkeyReader.ParseKey));
     }

@@ -1,6 +1,6 @@
 /*
  * BarLayout: the three order modes of the settings window, the buff block with its tag, the bigger
- * ultimates on the left, and skills without a hotkey left out.
+ * ultimates on the left, skills without a hotkey left out, and the rank rules of the one-row order.
  */
 using Misazo.App.CoolBar;
 
@@ -56,5 +56,16 @@ public class LayoutTests
         var u = c.Single(i => i.Idx == 1);
         Assert.Equal(Z * 3 / 2, u.R.Width);
         Assert.True(c.Where(i => i != u).All(i => i.R.Width == Z && i.R.X > u.R.Right));
+    }
+
+    [Fact]
+    public void RowRankRules()
+    {
+        static int R(string n, string hk) => BarLayout.RowRank(["u", "v"], n, hk);
+        Assert.Equal((0, 1), (R("u", "Space"), R("v", "")));      // 사용자 순서의 이름은 키와 상관없이 그 자리
+        Assert.True(2 <= R("a", "f1"));
+        // 같은 키면 조합이 뒤, 자판에 없는 키는 맨 뒤
+        Assert.True(R("a", "1") < R("b", "Shift+1") && R("b", "Shift+1") < R("c", "2"));
+        Assert.True(R("c", "Num.") < R("d", "Mouse4"));
     }
 }

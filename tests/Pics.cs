@@ -1,7 +1,8 @@
 /*
  * Pictures for the reader and engine tests, drawn from the readers' own templates: chat lines from
  * MessageReader.Tpls (text grey on white), "N초" from FailNum's glyph rows, green mana digits from
- * NumberReader's 6×8 rows, and text rendered with System.Drawing for the OCR stand-in.
+ * NumberReader's 6×8 rows, and text rendered with System.Drawing for the OCR stand-in and the
+ * game's hotkey window.
  */
 using System.Drawing.Text;
 using System.Reflection;
@@ -80,6 +81,27 @@ static class Pics
             x += m.Width + 4;
         }
         return img;
+    }
+
+    /// <summary>단축키 창 그림: 머리글 '마법 이름' · '주 키' 아래 줄마다 이름과 키 (마지막 줄은 키 없음)</summary>
+    public static RgbImage HotkeyWindow()
+    {
+        (string, string)[] rows = [("파력무참진", "Shift+5"), ("진백호령", "Q"), ("일격", "F1"), ("돌진", "")];
+        using var bmp = new Bitmap(560, 80 + rows.Length * 56);
+        using (var g = Graphics.FromImage(bmp))
+        using (var font = new Font("Noto Sans CJK KR", 30, GraphicsUnit.Pixel))
+        using (var ink = new SolidBrush(Color.FromArgb(40, 30, 20)))
+        {
+            g.Clear(Color.FromArgb(236, 226, 204));
+            g.DrawString("마법 이름", font, ink, 20, 12);
+            g.DrawString("주 키", font, ink, 360, 12);
+            for (int i = 0; i < rows.Length; i++)
+            {
+                g.DrawString(rows[i].Item1, font, ink, 20, 80 + i * 56);
+                g.DrawString(rows[i].Item2, font, ink, 360, 80 + i * 56);
+            }
+        }
+        return RgbImage.FromBitmap(bmp);
     }
 
     /// <summary>글을 검은 글씨로 그려 잉크 마스크(잉크 255)로</summary>
