@@ -49,6 +49,7 @@ internal sealed class BarForm : Form
     private nint _hook;
     private volatile bool _closing;
     private int _ticks;
+    private bool _gameHid;           // 게임이 맨 앞이 아니어서 숨김
     /// <summary>안내 글자 줄 (메시지 창 영역이 없을 때), 없으면 빈 네모</summary>
     private Rectangle _status;
     private Point _downAt;           // 누른 곳 (화면 좌표)
@@ -337,7 +338,9 @@ internal sealed class BarForm : Form
         var fg = WinApi.FgExe();
         bool show = !Settings.Bool(_cfg.Raw, "bar_game_only", true) || fg == "" || _cfg.GameExe.Contains(fg)
             || fg == (System.Diagnostics.Process.GetCurrentProcess().ProcessName + ".exe").ToLowerInvariant();
-        if (show != Visible) Visible = show;
+        // 숨긴 것만 다시 보인다 (띄운 적 없는 바는 그대로)
+        if (!show && Visible) { Hide(); _gameHid = true; }
+        else if (show && _gameHid) { Show(); _gameHid = false; }
     }
 
     /// <summary>기록 한 줄: Ring 에 시각과 함께 두고 기록 파일에 붙인다 (어느 스레드에서나)</summary>
