@@ -3,7 +3,8 @@
  * from xdotool through the user32 stand-in's hook, and the game's chat, mana and experience shown
  * as pictures in a borderless window at a known place for the bar's own screen grabs. Covers the
  * key path and KeyCapture, the chat scan, GameOk, the mana formula from the read mana, and hunts
- * (auto start, ■, the hunt key, idle end, hunt_log). Skipped where there is no X display.
+ * (auto start, ■, the hunt key, idle end, hunt_log), and the bar's log lines in problem reports and
+ * statistics. Needs an X display.
  */
 using System.Diagnostics;
 using System.Text.Json.Nodes;
@@ -13,7 +14,6 @@ using Misazo;
 /// <summary>바 하나와 그림 창 하나를 띄우고 닫는 바탕</summary>
 public abstract class BarTest : IDisposable
 {
-    protected static readonly bool NoX = Environment.GetEnvironmentVariable("DISPLAY") is null;
     readonly string _dir = Path.Combine(Path.GetTempPath(), "bartest_" + Guid.NewGuid().ToString("N"));
     protected string Cfg => Path.Combine(_dir, "config.json");
     internal BarForm Bar = null!;
@@ -76,7 +76,6 @@ public class BarTests : BarTest
     [Fact]
     public void KeyGoesToEngineOrToKeyCapture()
     {
-        if (NoX) return;
         Start();
         Xdo("key 3");
         Assert.True(Pump(() => Sk("돌진").Until > Bar.Eng.Now()));
@@ -89,12 +88,30 @@ public class BarTests : BarTest
         Assert.True(Pump(() => got.Count > 0));
         Assert.Equal(["Ctrl+Q"], got);
         Assert.False(Bar.Eng.LastPress.ContainsKey("Q"));
+        // 받은 뒤로는 다시 엔진에
+        Xdo("key 2");
+        Assert.True(Pump(() => Sk("일격").Until > Bar.Eng.Now()));
+        Assert.Single(got);
+    }
+
+    [Fact]
+    public void BarLogLinesReachReportsAndStatistics()
+    {
+        Start(""","exp_on":true,"snap_send":true""");
+        S.Raw["exp_region"] = Show(Pics.Green("3,500,000,000"));
+        Assert.True(Pump(() => Bar.Exp.Cur == 3_500_000_000));
+        Show(Pics.Green("300,000,000"));
+        Assert.True(Pump(() => Logged("경험치 숫자가 떨어짐")));
+        Assert.Equal(1, Settings.Num(S.Raw["snap_cnt"]!["kinds"]!["exp"]));
+        // 설정 창의 오류 줄은 통계의 오류 사건 하나로
+        lock (Telemetry.Lock) Telemetry.Events.Clear();
+        Bar.Log("설정창 갱신 오류: x");
+        lock (Telemetry.Lock) Assert.Single(Telemetry.Events, e => e["data"] is "설정창 갱신 오류: x");
     }
 
     [Fact]
     public void ChatRegionGrabReachesEngine()
     {
-        if (NoX) return;
         Start();
         S.Region = [.. Show(Pics.Chat(("ok", null), ("ok", null))).Select(x => (int)x!)];
         Assert.True(Pump(() => Bar.Eng.Count == 2));
@@ -106,7 +123,6 @@ public class BarTests : BarTest
     [Fact]
     public void GameOkFollowsGameOnlyAndForegroundProgram()
     {
-        if (NoX) return;
         Start();
         Show(Pics.Chat());
         Xdo("mousemove 110 425");
@@ -122,7 +138,6 @@ public class BarTests : BarTest
     [Fact]
     public void ReadManaSetsManaFormulaCooldown()
     {
-        if (NoX) return;
         Start(""","job":"도사","yong":2""");
         S.Raw["mana_region"] = Show(Pics.Green("1,200,000"));
         Assert.True(Pump(() => Bar.Eng.ManaAt(Bar.Eng.Now()) == 1_200_000));
@@ -137,7 +152,6 @@ public class BarTests : BarTest
     [Fact]
     public void ExpRiseStartsHuntAndStopWritesHuntLog()
     {
-        if (NoX) return;
         Start(""","exp_on":true""");
         S.Raw["exp_region"] = Show(Pics.Green("1,000,000,000"));
         Assert.True(Pump(() => Bar.Exp.Cur == 1_000_000_000));
@@ -156,7 +170,6 @@ public class BarTests : BarTest
     [Fact]
     public void AutoStartNeedsHuntAutoAndIdleEndsHunt()
     {
-        if (NoX) return;
         Start(""","exp_on":true,"hunt_auto":false""");
         double off = 0;
         var clock = Bar.Eng.Now;
@@ -180,7 +193,6 @@ public class BarTests : BarTest
     [Fact]
     public void HuntKeyStartsAndStopsHuntOnlyWithExpOn()
     {
-        if (NoX) return;
         Start(""","hunt_hk":"f5","exp_on":false""");
         Xdo("key F5 3");
         Assert.True(Pump(() => Sk("돌진").Until > 0));

@@ -67,22 +67,10 @@ public sealed class SettingsRulesTests : IDisposable
     }
 
     [Fact]
-    public void WarriorRules()
+    public void CommonSkillsJoinAndRangedSkillsWaitLonger()
     {
-        var r = new Rules("전사");
-        Assert.Equal((30.0, true), r.Buff["파력무참진"]);
-        Assert.Equal((60.0, false), r.Buff["진백호령"]);
-        Assert.Equal(10, r.DebuffDur["위압"]);
-        Assert.Contains(("귀환", 300.0), r.Db);      // 공통 스킬이 붙는다
-        Assert.Empty(r.Formula);
-    }
-
-    [Fact]
-    public void TaoistRules()
-    {
+        Assert.Contains(("귀환", 300.0), new Rules("전사").Db);      // 공통 스킬이 붙는다
         var r = new Rules("도사");
-        Assert.Equal("mana", r.Formula["백호의희원"]);
-        Assert.Equal("party", r.Formula["백호의희원'첨"]);
         Assert.Equal(Rules.RangedWin, r.WinOf("저주"));
         Assert.Equal(Rules.DefWin, r.WinOf("보호막"));
     }

@@ -23,7 +23,6 @@ public class SettingsTests : BarTest
     [Fact]
     public void SelfTestEditsAppliesAndSwitchesJob()
     {
-        if (NoX) return;
         using var f = Open();
         var o = string.Join("\n", f.SelfTest());
         Assert.Contains("→ 파력무참진=1, 진백호령=f1", o);                      // 끌어 놓으면 자리 바꿈
@@ -43,7 +42,6 @@ public class SettingsTests : BarTest
     [Fact]
     public void UiWalkVisitsTabsAndDrags()
     {
-        if (NoX) return;
         using var f = Open();
         var o = new List<string>();
         f.UiWalk(o.Add);
@@ -57,7 +55,6 @@ public class SettingsTests : BarTest
     [Fact]
     public void HotkeyImportFromPictureAppliesReadKeys()
     {
-        if (NoX) return;
         using var f = Open();
         var png = Path.Combine(Path.GetDirectoryName(Cfg)!, "hotkeys.png");
         File.WriteAllBytes(png, SnapBundle.Png(Pics.HotkeyWindow()));

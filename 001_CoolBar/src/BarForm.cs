@@ -2,10 +2,11 @@
  * The cooldown bar, the program's main window: a borderless topmost strip that draws the current
  * job's skills that have a hotkey, each with CellArt, placed by BarLayout in the order mode the
  * settings choose. It owns the Engine: a UI timer runs Eng.Tick and redraws each cell from the
- * engine's skill state (cooldown sweep and seconds left, unknown, a ready flash, buff shimmer and
- * debuff time). Log keeps the recent lines in Ring and appends them to a file in cooldown_debug.
- * Keys come from the low-level keyboard hook (on the hook's thread) and go to the engine, or to
- * KeyCapture while the settings window waits for a key. A scan thread grabs the chat region every
+ * engine's skill state (cooldown sweep and seconds left, unknown, '확인 중' while a tentative
+ * start waits for its line, a ready flash, buff shimmer and debuff time). Log notes each line for
+ * statistics and problem reports, keeps it in Ring and appends it to a file in cooldown_debug.
+ * Keys come from the low-level keyboard hook (posted to the UI thread) and go to the engine, or one
+ * key to KeyCapture while the settings window waits for a key. A scan thread grabs the chat region every
  * scan_ms for Eng.SampleFrame and the mana region for Eng.AddMana. With exp_on the experience
  * region is read every ExpTracker.Every seconds into an ExpTracker; a strip under the cells shows
  * the experience bar, the hunt's units and rate and ▶ / ■, and a stopped hunt goes to hunt_log.
@@ -59,7 +60,7 @@ internal sealed class BarForm : Form
     private double _expT = -99;
     private string? _expErr, _manaErr;
     private RgbImage? _manaImg;      // 마지막으로 뜬 마력 칸
-    private readonly ScreenGrab _manaGrab = new();
+    private readonly ScreenGrab _manaGrab = new(), _expGrab = new();
     /// <summary>설정 창이 키를 기다리는 동안: 다음 키 이름은 엔진 대신 여기로</summary>
     public Action<string>? KeyCapture;
     /// <summary>마력 숫자를 못 읽어 화면을 cooldown_debug 에 저장했음</summary>
@@ -84,7 +85,7 @@ internal sealed class BarForm : Form
         Eng = new Engine(cfg)
         {
             Save = () => { lock (_cfg) try { _cfg.SaveFile(); } catch (Exception e) { Log("설정 저장 실패: " + e.Message); } },
-            DbgOut = Log,
+            DbgOut = Write,
         };
         Eng.GameOk = () => !_cfg.GameOnly || _cfg.GameExe.Contains(WinApi.FgExe());
         Eng.ManaNow = () => ReadMana(out _);
@@ -150,15 +151,15 @@ internal sealed class BarForm : Form
 
     // ── 입력: 키 · 메시지 창 ──
 
-    /// <summary>훅 스레드에서: 키 이름으로 바꿔 엔진에, 설정 창이 키를 기다리면 UI 스레드로 넘긴다</summary>
+    /// <summary>UI 스레드에서 (훅이 넘겨 줌): 키 이름으로 바꿔 엔진에, 설정 창이 키를 기다리면 키 하나만 그리로 넘긴다</summary>
     private void OnKey(int vk, bool down)
     {
         var n = KeyNames.FromVk(vk);
         if (!down) { Eng.OnRelease(n); return; }
-        if (KeyCapture != null)
+        if (KeyCapture is { } kc)
         {
             // 조합키 홀로는 다음 키를 기다린다
-            BeginInvoke(() => { if (KeyCapture is { } kc && Eng.CaptureName(n) is string c) kc(c); });
+            if (Eng.CaptureName(n) is string c) { KeyCapture = null; kc(c); }
             return;
         }
         Eng.OnPress(n);
@@ -185,7 +186,7 @@ internal sealed class BarForm : Form
                 catch (Exception e)
                 {
                     // 같은 오류는 한 번만 적는다
-                    if (err != e.Message) Err("빠른 화면 읽기 못 씀: " + e.Message);
+                    if (err != e.Message) Log("빠른 화면 읽기 못 씀: " + e.Message);
                     err = e.Message;
                 }
             var wait = Math.Max(5, _cfg.ScanMs - (DateTime.UtcNow - t0).TotalMilliseconds);
@@ -210,7 +211,7 @@ internal sealed class BarForm : Form
         catch (Exception e)
         {
             // 같은 오류는 한 번만 적는다
-            if (_manaErr != e.Message) Err("마력 영역 읽기 오류: " + e.Message);
+            if (_manaErr != e.Message) Log("마력 영역 읽기 오류: " + e.Message);
             _manaErr = e.Message;
             return null;
         }
@@ -227,8 +228,7 @@ internal sealed class BarForm : Form
         long? v;
         try
         {
-            using var sg = new ScreenGrab();
-            var img = sg.Grab(r[0], r[1], r[2], r[3]);
+            var img = _expGrab.Grab(r[0], r[1], r[2], r[3]);
             v = NumberReader.Read(img);
             ProblemSnap.Ring.ExpFrame(now, img, v);
             _expErr = null;
@@ -266,7 +266,7 @@ internal sealed class BarForm : Form
         var log = _cfg.Raw["hunt_log"] as JsonArray ?? (JsonArray)(_cfg.Raw["hunt_log"] = new JsonArray());
         log.Add(new JsonObject
         {
-            ["end"] = DateTime.Now.ToString("MM-dd HH:mm"), ["active"] = Math.Round(h.ActiveNow),
+            ["end"] = DateTime.Now.AddSeconds(t - Eng.Now()).ToString("MM-dd HH:mm"), ["active"] = Math.Round(h.ActiveNow),
             ["gained"] = h.Gained, ["conv"] = h.Conv,
             ["rate"] = h.ActiveNow > 0 ? Math.Round(h.Gained * 3600.0 / h.ActiveNow) : 0,
         });
@@ -294,7 +294,7 @@ internal sealed class BarForm : Form
             }
             catch (Exception e)
             {
-                if (err != e.Message) Err("게임 패널 못 읽음: " + e.Message);
+                if (err != e.Message) Log("게임 패널 못 읽음: " + e.Message);
                 err = e.Message;
             }
         }
@@ -322,14 +322,7 @@ internal sealed class BarForm : Form
         ThreadPool.QueueUserWorkItem(_ => Updater.Check(raw, Application.ExecutablePath,
             v => (bool)Invoke(() => MessageBox.Show(this, $"새 버전 {v} 이 있습니다 (지금 {Updater.AppVersion}). 받아서 바꿀까요?", "업데이트",
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes),
-            Err, () => BeginInvoke(() => { Application.Restart(); Close(); })));
-    }
-
-    /// <summary>바의 오류 줄: 통계에도 한 번 남긴다</summary>
-    private void Err(string msg)
-    {
-        Telemetry.Note(msg);
-        Log(msg);
+            Log, () => BeginInvoke(() => { Application.Restart(); Close(); })));
     }
 
     /// <summary>bar_game_only: 게임(또는 이 프로그램)이 맨 앞이 아니면 바를 숨긴다</summary>
@@ -343,8 +336,15 @@ internal sealed class BarForm : Form
         else if (show && _gameHid) { Show(); _gameHid = false; }
     }
 
-    /// <summary>기록 한 줄: Ring 에 시각과 함께 두고 기록 파일에 붙인다 (어느 스레드에서나)</summary>
+    /// <summary>기록 한 줄: 통계·문제 스냅에 한 번 알리고 (Telemetry.Note) 적는다 (어느 스레드에서나)</summary>
     public void Log(string msg)
+    {
+        Telemetry.Note(msg);
+        Write(msg);
+    }
+
+    /// <summary>Ring 에 시각과 함께 두고 기록 파일에 붙인다 (엔진 줄은 Engine.Dbg 가 이미 알렸다)</summary>
+    private void Write(string msg)
     {
         var now = DateTime.Now;
         ProblemSnap.Ring.Log(Eng.Now(), JsonValue.Create(msg)!.ToJsonString());
@@ -595,7 +595,7 @@ internal sealed class BarForm : Form
     /// <summary>
     /// One skill cell from the engine's state: cooling shows the sweep and the seconds left, Unk a
     /// grey cell with '?', a cell that just came ready flashes once, a running buff shimmers and a
-    /// running debuff shows its time left at the top.
+    /// running debuff shows its time left at the top, and a tentative start shows '확인 중'.
     /// </summary>
     private void DrawCell(Graphics g, int i, Rectangle r)
     {
@@ -618,13 +618,23 @@ internal sealed class BarForm : Form
             if (gs < CellArt.GlowSteps) over = CellArt.ReadyGlow(bmp, gs, CellArt.TierColor(look.Cd));
             else _readyT.Remove(i);
         }
-        else if (sk != null && sk.BuffUntil > now && _fx && !_fxOff.Contains(look.N))
+        else if (sk != null && BuffRuns(sk, now) && _fx && !_fxOff.Contains(look.N))
             over = CellArt.BuffShimmer(bmp, (int)(now % CellArt.BuffSec / CellArt.BuffSec * CellArt.BuffSteps), ShimmerColor(look.C));
         g.DrawImage(over ?? bmp, r);
         over?.Dispose();
         if (cool) CountAt(g, unk ? "?" : $"{Math.Ceiling(sk!.Until - now):0}", z * 0.3, Color.White, r, 0.45);
         if (sk != null && sk.DebuffUntil > now && !_durOff.Contains(look.N))
             CountAt(g, $"{Math.Ceiling(sk.DebuffUntil - now):0}", z * 0.18, Color.FromArgb(255, 170, 90), r, 0.15);
+        // 누르는 순간 시작한 쿨타임이 스킬 글을 기다리는 동안
+        if (sk != null && Eng.PendingList.Any(q => q.K == i && q.Tent != null)) CountAt(g, "확인 중", z * 0.16, CellArt.GoldL, r, 0.8);
+    }
+
+    /// <summary>버프가 도는 중: 파력무참진은 읽은 켜짐·끝 글을 따른다 (버프 시작 뒤의 끝 글이면 끝, 마지막 글이 켜짐이면 그때부터 지속 시간 동안)</summary>
+    private bool BuffRuns(Skill sk, double now)
+    {
+        if (sk.N != "파력무참진" || !Eng.R.Buff.TryGetValue(sk.N, out var b)) return sk.BuffUntil > now;
+        if (Eng.BuffOn > Eng.BuffOff) return now < Math.Max(sk.BuffUntil, Eng.BuffOn + b.dur);
+        return sk.BuffUntil > now && Eng.BuffOff < sk.BuffUntil - b.dur;
     }
 
     /// <summary>칸 위에 글자 (cy: 칸 높이 비율 위치)</summary>
