@@ -5,9 +5,9 @@
  * engine's skill state (cooldown sweep and seconds left, unknown, '확인 중' while a tentative
  * start waits for its line, a ready flash, buff shimmer and debuff time). Log notes each line for
  * statistics and problem reports, keeps it in Ring and appends it to a file in cooldown_debug.
- * Keys come from the low-level keyboard hook (posted to the UI thread) and go to the engine, or one
- * key to KeyCapture while the settings window waits for a key. A scan thread grabs the chat region every
- * scan_ms for Eng.SampleFrame and the mana region for Eng.AddMana. With exp_on the experience
+ * Keys come from the low-level keyboard hook (posted to the UI thread) and go to the engine, or
+ * one key to KeyCapture while the settings window waits for a key. A scan thread grabs the chat
+ * region every scan_ms for Eng.SampleFrame and the mana region for Eng.AddMana. With exp_on the experience
  * region is read every ExpTracker.Every seconds into an ExpTracker; a strip under the cells shows
  * the experience bar, the hunt's units and rate and ▶ / ■, and a stopped hunt goes to hunt_log.
  * With panel_read a panel thread reads the game window's own cooldown panel for the engine.
