@@ -2,22 +2,22 @@
  * The cooldown bar, the program's main window: a borderless topmost strip that draws the current
  * job's skills that have a hotkey, each with CellArt, placed by BarLayout in the order mode the
  * settings choose. It owns the Engine: a UI timer runs Eng.Tick and redraws each cell from the
- * engine's skill state (cooldown sweep and seconds left, unknown, '확인 중' while a tentative
- * start waits for its line, a ready flash, buff shimmer and debuff time). Log notes each line for
- * statistics and problem reports, keeps it in Ring and appends it to a file in cooldown_debug.
- * Keys come from the low-level keyboard hook (posted to the UI thread) and go to the engine, or
- * one key to KeyCapture while the settings window waits for a key. A scan thread grabs the chat
- * region every scan_ms for Eng.SampleFrame and the mana region for Eng.AddMana. With exp_on the experience
+ * engine's skill state (cooldown sweep and seconds left, unknown, '확인 중' while a tentative start
+ * waits for its line, a ready flash, buff shimmer and debuff time). Log notes each line for
+ * statistics and problem reports, keeps it in Ring and appends it to a file in cooldown_debug. Keys
+ * come from the low-level keyboard hook (posted to the UI thread) and go to the engine, or one key
+ * to KeyCapture while the settings window waits for a key. A scan thread grabs the chat region
+ * every scan_ms for Eng.SampleFrame and the mana region for Eng.AddMana. With exp_on the experience
  * region is read every ExpTracker.Every seconds into an ExpTracker; a strip under the cells shows
  * the experience bar, the hunt's units and rate and ▶ / ■, and a stopped hunt goes to hunt_log.
  * With panel_read a panel thread reads the game window's own cooldown panel for the engine.
  * game_only and bar_game_only follow the foreground program. ProblemSnap gets the bar's frames,
  * lines, experience pictures and log lines and sends its reports through a SnapSender; with
- * telemetry on, statistics go now and then and at exit; the update check runs at start.
- * It reads size, alpha, order, row_order, buff_sep, ult_sep, icon_style, buff_fx, buff_fx_off,
- * dur_off, calc_on, panel_read and show_status from the settings tree, can be dragged anywhere,
- * keeps its place under "pos" in config.json, and opens the settings window or closes from its
- * own right-click menu.
+ * telemetry on, statistics go now and then and at exit; the update check runs at start. It reads
+ * size, alpha, order, row_order, buff_sep, ult_sep, icon_style, buff_fx, buff_fx_off, dur_off,
+ * calc_on, panel_read and show_status from the settings tree, can be dragged anywhere, keeps its
+ * place under "pos" in config.json, and opens the settings window or closes from its own
+ * right-click menu.
  */
 using System.Text.Json.Nodes;
 using Misazo;
