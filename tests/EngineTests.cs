@@ -94,6 +94,15 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public void JobReloadDropsPendingKeys()
+    {
+        Start();
+        Key(100, "3");
+        E.LoadFromCfg();
+        Assert.Empty(E.PendingList);
+    }
+
+    [Fact]
     public void KeyWhileTypingWaitsForMessage()
     {
         Start();

@@ -58,5 +58,10 @@ public class ExpTrackerTests
         Assert.Equal(new ExpRes(900_000_000, 4, 0), Feed(up, 0, [.. drop, 4, 4, 4]));
         var idle = new ExpTracker();
         Assert.Equal(new ExpRes(0, 0, 3_200_000_000), Feed(idle, 0, [.. drop, .. Enumerable.Repeat(3.0, 40)]));
+        // 영역을 다시 고르면 기다리던 떨어짐도 버린다: 그 뒤 오른 것만 센다
+        var gap = new ExpTracker();
+        Feed(gap, 0, drop);
+        gap.ResetRead();
+        Assert.Equal(new ExpRes(50_000_000, 0, 0), Feed(gap, 10, 4, 4, 4.5, 4.5));
     }
 }

@@ -362,7 +362,7 @@ public sealed partial class Engine
             // A message near a no-cooldown skill's key press belongs to that skill and is ignored,
             // unless its name shape clearly says otherwise.
             if (h.Hk == "" || h.Cd != 0 || R.Buff.ContainsKey(h.N)) continue;
-            double d = e.T - LastPress.GetValueOrDefault(h.Hk, -99.0);
+            double d = e.T - LastPress.GetValueOrDefault(h.Hk.Split('+')[^1], -99.0);
             if (d >= -0.1 && d <= 1.0 && (sig == null || !Sigs.ContainsKey(h.N) || MessageReader.SigScore(sig, Sigs[h.N]) >= Rules.SigThr))
                 return;   // 쿨타임 없는 스킬의 글
         }

@@ -163,6 +163,8 @@ public sealed partial class Engine
         R = new Rules(Cfg.Job);
         // A null hotkey becomes "". Much of the engine tests Hk == "" to mean "no key".
         Skills = Cfg.Skills.Select(s => new Skill { N = s.N, Cd = s.Cd, Hk = s.Hk ?? "" }).ToList();
+        // Pending entries refer to skills by index into the old list.
+        PendingList.Clear();
         // Rules.PressStart skills never carry a learned correction, so CdOf adds nothing for them.
         CdFix = Cfg.CdFix.Where(kv => !Rules.PressStart.Contains(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value);
         Sigs = new Dictionary<string, GrayImage>();
@@ -244,8 +246,8 @@ public sealed partial class Engine
     // 지금 눌려 있거나 0.5초 안에 눌린 조합키 (정해진 순서대로)
     List<string> ModsNow(string n)
     {
-        // Modifiers released less than 0.5 seconds ago still count. This catches combos where the
-        // modifier was let go just before the key went down.
+        // Modifiers pressed less than 0.5 seconds ago and not yet released still count, even when
+        // the held state does not show them yet.
         var held = HeldModsFn();
         double now = Now();
         foreach (var m in KeyNames.ComboMods)

@@ -680,6 +680,8 @@ public sealed class ExpTracker
     {
         Cur = null;
         Pending = null;
+        _hold = null;
+        _wait = null;
     }
 
     private sealed class Hold

@@ -281,7 +281,7 @@ public sealed class SyncDict : System.Collections.Generic.IEnumerable<System.Col
         set => _o[k] = value;
     }
     public System.Collections.Generic.IEnumerator<System.Collections.Generic.KeyValuePair<string, string>> GetEnumerator()
-        => _o.Where(kv => kv.Value is JsonValue).Select(kv => System.Collections.Generic.KeyValuePair.Create(kv.Key, kv.Value!.GetValue<string>())).GetEnumerator();
+        => _o.Where(kv => kv.Value is JsonValue v && v.TryGetValue<string>(out _)).Select(kv => System.Collections.Generic.KeyValuePair.Create(kv.Key, kv.Value!.GetValue<string>())).GetEnumerator();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
 

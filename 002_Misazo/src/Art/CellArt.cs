@@ -80,7 +80,7 @@ public static class CellArt {
         // 40: sc0=min(0.2,0.4)=0.2, giving 40×20, which is centred at (0,10) on a transparent
         // square.
         if(s.Img!=""&&System.IO.File.Exists(s.Img)){using var full=new Bitmap(s.Img);var sc0=System.Math.Min((double)size/full.Width,(double)size/full.Height);int ew=System.Math.Max(1,(int)(full.Width*sc0)),eh=System.Math.Max(1,(int)(full.Height*sc0));
-            using var src=Pix.Resize(new Bitmap(full),ew,eh,false);var full2=Pix.New(size,size);using(var g=Graphics.FromImage(full2))g.DrawImage(src,(size-ew)/2,(size-eh)/2,ew,eh);
+            using var copy=new Bitmap(full);using var src=Pix.Resize(copy,ew,eh,false);var full2=Pix.New(size,size);using(var g=Graphics.FromImage(full2))g.DrawImage(src,(size-ew)/2,(size-eh)/2,ew,eh);
             // The icon is flagged opaque only if every pixel of the resized image has alpha 255.
             // The transparent padding of full2 is not checked.
             bool allA=true;Pix.Each(src,(ref byte b,ref byte gg,ref byte rr,ref byte a)=>{if(a!=255)allA=false;});

@@ -78,11 +78,11 @@ public static partial class Pix
         var dst = (Bitmap)src.Clone();
         Each(dst, (ref byte b, ref byte g, ref byte r, ref byte _) =>
         {
-            // The result is truncated, not rounded. For example, k = 0.5 turns 201 into 100. Alpha
-            // is ignored through the discarded fourth parameter.
-            b = (byte)(int)(b * k);
-            g = (byte)(int)(g * k);
-            r = (byte)(int)(r * k);
+            // The result is truncated, not rounded, and held at 255. For example, k = 0.5 turns 201
+            // into 100. Alpha is ignored through the discarded fourth parameter.
+            b = (byte)Math.Min(255, (int)(b * k));
+            g = (byte)Math.Min(255, (int)(g * k));
+            r = (byte)Math.Min(255, (int)(r * k));
         });
         return dst;
     }

@@ -737,7 +737,7 @@ namespace Misazo.Art {
                         using (var g = Graphics.FromImage(bm)) {
                             // The shared typographic format is cloned before its flags change.
                             // MeasureTrailingSpaces gives a space a real width instead of zero.
-                            var sf = (StringFormat)StringFormat.GenericTypographic.Clone();
+                            using var sf = (StringFormat)StringFormat.GenericTypographic.Clone();
                             sf.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces;
                             wv = (int)Math.Round(g.MeasureString(c.ToString(), f, PointF.Empty, sf).Width);
                         }
@@ -878,9 +878,10 @@ namespace Misazo.Art {
         /// <summary>드래그 중 표시: 아이콘 + 스킬 이름을 담은 둥근 상자.</summary>
         public static Bitmap DragGhost(SkillLook s, double K) {
             // Not cached itself: each call returns a new clone that the caller owns, though the
-            // icon and box underneath are cached.
+            // icon and box underneath are cached. The icon is cloned too, since fetching the box
+            // may clear the cache.
             int ic = (int)(36 * K);
-            Bitmap icon = SkillIcon(s, ic, CellArt.TierColor(s.Cd));
+            using Bitmap icon = (Bitmap)SkillIcon(s, ic, CellArt.TierColor(s.Cd)).Clone();
             double fs = 10 * K;
             // Text width is the 3×-measured width of s.N plus 8 px of slack.
             int tw = (int)TextWidth(s.N, fs, true) + 8;
