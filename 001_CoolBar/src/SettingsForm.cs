@@ -403,6 +403,7 @@ internal sealed class SettingsForm : Form
     private void Revert()
     {
         _bar.KeyCapture = null;
+        _capIdx = -1; _hcap = false;
         Sk = _origSk.Select(o => (JsonObject)o.DeepClone()).ToList();
         foreach (var (k, v) in _origV) V[k] = v;
         FxOff = (_cfg.Raw["buff_fx_off"] as JsonArray)?.Select(x => x?.GetValue<string>() ?? "").ToHashSet() ?? new();
@@ -1056,6 +1057,7 @@ internal sealed class SettingsForm : Form
     {
         if (k == _tab) return;
         _bar.KeyCapture = null;
+        _capIdx = -1; _hcap = false;
         _tab = k;
         Render();
     }
@@ -1308,8 +1310,8 @@ internal sealed class SettingsForm : Form
         Keycap(br0 - 36 - 62, cy - 14, 62, 28, () => _capIdx == idx ? "키를 누르세요…" : Hk(Sk[idx]) != "" ? Hk(Sk[idx]) : "—", () => Cap(idx));
         XMark(G!, br0 - 19, cy, 4.5, "#a04020");
         // Removing a row shifts every later index, so Render must rebuild all handlers that
-        // captured indices.
-        Clickable(Rs(br0 - 32, cy - 13, 26, 26), () => { Sk.RemoveAt(idx); Render(); });
+        // captured indices, and a pending key capture is cancelled.
+        Clickable(Rs(br0 - 32, cy - 13, 26, 26), () => { _bar.KeyCapture = null; _capIdx = -1; Sk.RemoveAt(idx); Render(); });
     }
 
     /// <summary>단축키 칸 (나무 색 밑판 + 흰 종이)</summary>
@@ -1599,6 +1601,7 @@ internal sealed class SettingsForm : Form
     private void Place(int i, string? k)
     {
         _bar.KeyCapture = null;
+        _capIdx = -1; _hcap = false;
         var s = Sk[i]; var from = Hk(s);
         if (k == null) s["hk"] = "";
         else if (k != from)
@@ -2167,6 +2170,7 @@ internal sealed class SettingsForm : Form
         }
         _jnote = "";
         _bar.KeyCapture = null;
+        _capIdx = -1; _hcap = false;
         // The bar switches job first. LoadWork then reads that job's skills and order, and any
         // unapplied edits for the old job are dropped.
         _bar.SwitchJob(v);
@@ -2248,6 +2252,7 @@ internal sealed class SettingsForm : Form
             ["g"] = s["g"]?.DeepClone(), ["c"] = s["c"]?.DeepClone(), ["img"] = s["img"]?.DeepClone() ?? (JsonNode)"",
         }).ToArray());
         _bar.KeyCapture = null;
+        _capIdx = -1; _hcap = false;
         _bar.ApplySettings();
         // When closing, FormClosed does the cleanup and the reload is skipped.
         if (close) { Close(); return; }
