@@ -144,7 +144,7 @@ public class BarTests : BarTest
         // 누르는 순간 읽은 마력 120만 × 0.42 × (1 - 15%)
         Xdo("key 1");
         Assert.True(Pump(() => Sk("백호의희원").Until > 0));
-        Assert.Equal(1_200_000, Bar.Eng.ManaKey?.Key);
+        Assert.Equal(1_200_000, Bar.Eng.ManaKey?.V);
         Assert.Equal(42.8, Sk("백호의희원").Cd);
         Assert.False(Bar.ManaSnapped);
     }

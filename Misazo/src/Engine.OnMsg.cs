@@ -117,7 +117,7 @@ public sealed partial class Engine
                 for (int n = 0; n < same && match; n++)
                 {
                     var o = prev[prev.Count - same + n];
-                    if (!(SigDiff(lines[n].Sig, o.Sig) < 12.0) || Math.Abs(lines[n].TextWidth - o.TextWidth) > 3) match = false;
+                    if (SigDiff(lines[n].Sig, o.Sig) >= 12.0 || Math.Abs(lines[n].TextWidth - o.TextWidth) > 3) match = false;
                 }
                 if (!match) continue;
                 if (t0 - LastSkillKey < 8.0)
@@ -134,7 +134,7 @@ public sealed partial class Engine
                     }
                     string kind = lines[r].Kind;
                     // Gyeok lines go to Tick as hits and emit no other message.
-                    if (kind == "gyeok") { Q.Enqueue(("gyeok", t0, (object)null)); continue; }
+                    if (kind == "gyeok") { Q.Enqueue(("gyeok", t0, null)); continue; }
                     // While a reducible gyeok skill is running and no built-in template exists,
                     // success lines are offered to the text recognizer to learn the gyeok message
                     // shape.
@@ -318,11 +318,11 @@ public sealed partial class Engine
         // Only a pending that started a tentative cooldown has anything to restore.
         if (pd.Tent is not { } tent || pd.K >= Skills.Count) return;
         var sk = Skills[pd.K];
-        sk.Until = tent.Item1;
-        sk.Unk = tent.Item2;
-        sk.DebuffUntil = tent.Item3;
+        sk.Until = tent.Until;
+        sk.Unk = tent.Unk;
+        sk.DebuffUntil = tent.DebuffUntil;
         foreach (var q in PendingList)
-            if (q.K == pd.K && q.T > pd.T) q.Left = Math.Max(0.0, tent.Item1 - q.T);
+            if (q.K == pd.K && q.T > pd.T) q.Left = Math.Max(0.0, tent.Until - q.T);
         Dbg("  (임시 쿨타임 되돌림: " + sk.N + ")");
     }
 
@@ -343,10 +343,10 @@ public sealed partial class Engine
     {
         // Only buffs whose second flag is true start from a confirmed cast. The others start on
         // the key press in HandleKey.
-        if (R.Buff.TryGetValue(sk.N, out var b) && b.Item2)
+        if (R.Buff.TryGetValue(sk.N, out var b) && b.msg)
         {
-            sk.BuffUntil = t0 + b.Item1;
-            Dbg($"  → {sk.N} 버프 시작 ({(int)b.Item1}초)");
+            sk.BuffUntil = t0 + b.dur;
+            Dbg($"  → {sk.N} 버프 시작 ({(int)b.dur}초)");
         }
     }
 

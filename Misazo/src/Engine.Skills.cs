@@ -229,8 +229,8 @@ public sealed partial class Engine
                 // the bar is done.
                 if (Now() >= sk.Until)
                 {
-                    sk.Until = t + CdOf(sk) - Rules.StartAdj; sk.BuffUntil = t + R.Buff[sk.N].Item1; sk.Unk = false;
-                    Dbg($"키 {v} → {sk.N} 사용 (버프 {(int)R.Buff[sk.N].Item1}초, 쿨타임 {(int)sk.Cd}초)");
+                    sk.Until = t + CdOf(sk) - Rules.StartAdj; sk.BuffUntil = t + R.Buff[sk.N].dur; sk.Unk = false;
+                    Dbg($"키 {v} → {sk.N} 사용 (버프 {(int)R.Buff[sk.N].dur}초, 쿨타임 {(int)sk.Cd}초)");
                 }
                 continue;
             }
@@ -242,7 +242,7 @@ public sealed partial class Engine
             {
                 // 파티 마력 쿨타임 계산식
                 long? pm = HasManaRegion ? ManaAt(t) : null;
-                sk.Cd = PartyCd(pm is long pv ? pv : (double?)null);
+                sk.Cd = PartyCd(pm);
                 Dbg($"  {sk.N}: 쿨타임 {G(sk.Cd)}초로 시작 ({(Cfg.CheomCd is double ? "게임 글로 맞춘 값" : Cfg.PartyManaMan != 0.0 ? "설정의 마지막 파티원 마력" : "내 마력")})");
             }
             if (sk.Hk != "" && sk.Hk == v && (sk.Cd > 0 || R.Buff.ContainsKey(sk.N)))
@@ -280,8 +280,8 @@ public sealed partial class Engine
         double cdr = t + sec - 0.5;
         LearnCd(sk, t, sec);
         // 진단: 글의 남은 초와 바의 남은 시간 차이를 기록
-        double diagEnd = sk.Until + Rules.StartAdj - CdOf(sk);
-        if (sk.Until > 0 && t - diagEnd > 0 && t - diagEnd <= CdOf(sk) + 3)
+        double diagCast = sk.Until + Rules.StartAdj - CdOf(sk);
+        if (sk.Until > 0 && t - diagCast > 0 && t - diagCast <= CdOf(sk) + 3)
         {
             Dbg($"  ({sk.N} 시간 확인: 게임 {sec}초 · 바 {sk.Until - t:0.0}초 남음, 차이 {sk.Until - cdr:+0.0;-0.0}초)");
             double df = sk.Until - cdr;
@@ -290,11 +290,11 @@ public sealed partial class Engine
             string lab = df > 1.5 ? "late2" : df > 0.5 ? "late1" : df >= -0.5 ? "on_time" : df >= -1.5 ? "early1" : "early2";
             Telemetry.Count(sk.N, lab);
             if (Math.Abs(df) > 1.5 && sk.N != Rules.GyeokName && sk.N != Rules.GyeokOld)
-                Telemetry.Event("cdfix", new Dictionary<string, object> { ["skill"] = sk.N, ["diag"] = "off", ["df"] = Math.Round(df, 2), ["since"] = Math.Round(t - diagEnd, 1), ["sec"] = sec });
+                Telemetry.Event("cdfix", new Dictionary<string, object> { ["skill"] = sk.N, ["diag"] = "off", ["df"] = Math.Round(df, 2), ["since"] = Math.Round(t - diagCast, 1), ["sec"] = sec });
             if (sk.N == Rules.GyeokName || sk.N == Rules.GyeokOld)
             {
                 double cut = sk.GyLast == sk.Until ? sk.GyCut : 0.0;
-                Telemetry.Event("cdfix", new Dictionary<string, object> { ["skill"] = sk.N, ["diag"] = "gyeok", ["df"] = Math.Round(df, 2), ["cut"] = Math.Round(cut, 2), ["since"] = Math.Round(t - diagEnd, 1), ["sec"] = sec });
+                Telemetry.Event("cdfix", new Dictionary<string, object> { ["skill"] = sk.N, ["diag"] = "gyeok", ["df"] = Math.Round(df, 2), ["cut"] = Math.Round(cut, 2), ["since"] = Math.Round(t - diagCast, 1), ["sec"] = sec });
             }
         }
         // 글의 숫자로 남은 쿨타임을 맞춤

@@ -52,7 +52,7 @@ public sealed partial class Engine
                 continue;
             }
             if(kind=="key"||kind=="ckey") HandleKey(kind=="ckey",t,(string)val);
-            else if (kind == "resync") HandleResync(t, ((int Ks, string N, int Sec))val);
+            else if (kind == "resync") HandleResync(t, ((int K, string N, int Sec))val);
             else if (kind == "gyeok") GyeokHit(t);
             else if (kind == "hunt") HuntKey?.Invoke();
             else if (kind == "gyeok_tpl")   // 힐격 글 모양 배우기
@@ -310,7 +310,7 @@ public sealed partial class Engine
         }
         // 디버프: 쿨타임이 새로 시작되면 저주 시간도 시작
         foreach (var sk in Skills)
-            if (R.DebuffDur.TryGetValue(sk.N, out var dd2) && sk.Until != sk.Du)
+            if (R.DebuffDur.TryGetValue(sk.N, out var dur) && sk.Until != sk.Du)
             {
                 sk.Du = sk.Until;
                 if (sk.Until > now)
@@ -318,7 +318,7 @@ public sealed partial class Engine
                     double cast = sk.Until + Rules.StartAdj - CdOf(sk);
                     // Under PanelFirst, a cast more than 3 seconds old is a late correction, not a
                     // new use.
-                    if (!R.PanelFirst || now - cast <= 3) { sk.DebuffUntil = cast + dd2; Dbg($"  {sk.N} 저주 시작 ({(int)dd2}초)"); }
+                    if (!R.PanelFirst || now - cast <= 3) { sk.DebuffUntil = cast + dur; Dbg($"  {sk.N} 저주 시작 ({(int)dur}초)"); }
                 }
             }
         // 게임 패널로 판정할 때: 쿨타임이 새로 시작되면 버프도 시작
@@ -326,14 +326,14 @@ public sealed partial class Engine
         {
             foreach (var sk in Skills)
             {
-                if (!R.Buff.TryGetValue(sk.N, out var buf2) || !buf2.Item2 || sk.Until == sk.Bu) continue;
+                if (!R.Buff.TryGetValue(sk.N, out var buf) || !buf.msg || sk.Until == sk.Bu) continue;
                 sk.Bu = sk.Until;
                 if (sk.Until <= now || !PanelOnly) continue;
                 double cast = sk.Until + Rules.StartAdj - CdOf(sk);
                 // The buff starts only for a cast at most 3 seconds old, and only if it ends more
                 // than 1 second past the current buff end.
-                if (now - cast > 3 || cast + buf2.Item1 <= sk.BuffUntil + 1) continue;
-                sk.BuffUntil = cast + buf2.Item1; Dbg($"  → {sk.N} 버프 시작 ({(int)buf2.Item1}초)");
+                if (now - cast > 3 || cast + buf.dur <= sk.BuffUntil + 1) continue;
+                sk.BuffUntil = cast + buf.dur; Dbg($"  → {sk.N} 버프 시작 ({(int)buf.dur}초)");
             }
         }
         try { WatchManaDrop(now); } catch { }   // 마력 실제 감소 확인
@@ -341,7 +341,7 @@ public sealed partial class Engine
         // 도사 파력무참'극 감시: 사용 뒤 60초 동안 힐격 글이 읽히는지 기록
         if (Cfg.Job == "도사")
         {
-            var gs = Skills.FirstOrDefault(s => s.N == "파력무참'극");
+            var gs = Skills.FirstOrDefault(s => s.N == Rules.GyeokName);
             if (gs != null)
             {
                 // A rise in Until of more than 1 second while not panel-owned counts as a new use

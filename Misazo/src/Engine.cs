@@ -125,7 +125,7 @@ public sealed partial class Engine
     /// ManaAt prefers this value over the history when its time is within 0.05 seconds of the time
     /// asked for.
     /// </summary>
-    public (double T, long Key)? ManaKey;            // 마력 스킬 키를 누른 순간 읽은 마력
+    public (double T, long V)? ManaKey;            // 마력 스킬 키를 누른 순간 읽은 마력
     public Func<long?> ManaNow;                      // 지금 화면에서 읽은 마력
     public Action<string> ManaFailSnap;              // 마력 숫자를 못 읽었을 때 그림 기록
     public Action HuntKey;                           // 사냥 바로가기 키가 눌렸을 때
@@ -241,7 +241,7 @@ public sealed partial class Engine
     /// A buff skill whose second buff flag is false has no confirming message. HandleKey starts it
     /// directly on the key press.
     /// </summary>
-    bool IsBuffNoMsg(Skill sk) => R.Buff.TryGetValue(sk.N, out var b) && !b.Item2;
+    bool IsBuffNoMsg(Skill sk) => R.Buff.TryGetValue(sk.N, out var b) && !b.msg;
 
     // 지금 눌려 있거나 0.5초 안에 눌린 조합키 (정해진 순서대로)
     List<string> ModsNow(string n)
@@ -251,8 +251,8 @@ public sealed partial class Engine
         var held = HeldModsFn();
         double now = Now();
         foreach (var m in KeyNames.ComboMods)
-            if (!held.Contains(m.Item1) && now - ModDown.GetValueOrDefault(m.Item1, -9.0) < 0.5) held.Add(m.Item1);
-        var order = KeyNames.ComboMods.Select(m => m.Item1).ToList();
+            if (!held.Contains(m.Kind) && now - ModDown.GetValueOrDefault(m.Kind, -9.0) < 0.5) held.Add(m.Kind);
+        var order = KeyNames.ComboMods.Select(m => m.Kind).ToList();
         return held.OrderBy(order.IndexOf).ToList();
     }
 
@@ -357,7 +357,7 @@ public sealed partial class Engine
     public long? ManaAt(double t)
     {
         // The snapshot taken at the key press is preferred when it is within 0.05 seconds of t.
-        if (ManaKey is var mk && mk != null && Math.Abs(mk.Value.T - t) < 0.05) return mk.Value.Key;
+        if (ManaKey is { } mk && Math.Abs(mk.T - t) < 0.05) return mk.V;
         lock (ManaLock)
         {
             for (int i = ManaHist.Count - 1; i >= 0; i--)
@@ -365,7 +365,7 @@ public sealed partial class Engine
                 var (ht, v) = ManaHist[i];
                 // Returns the newest sample at or before t + ManaScan, but only if it is less than
                 // ManaWatch seconds older than t. An empty history gives null.
-                if (ht <= t + ManaScan) return t - ht < ManaWatch ? v : (long?)null;  // 너무 오래된 곳이면 "지금"이 아님
+                if (ht <= t + ManaScan) return t - ht < ManaWatch ? v : null;  // 너무 오래된 곳이면 "지금"이 아님
             }
             return null;
         }
@@ -422,8 +422,8 @@ public sealed partial class Engine
         // Only hotkeys with a positive cooldown count as skill keys here.
         bool sk = Skills.Any(s => s.Hk == n && s.Cd > 0);
         // 조합키와 함께 눌린 스킬 키는 그 스킬로 보지 않음 (연계 키)
-        bool rival = mods.Count > 0 && !sk && Skills.Any(s => s.Hk == baseKey);
-        if (rival)
+        bool linked = mods.Count > 0 && !sk && Skills.Any(s => s.Hk == baseKey);
+        if (linked)
         {
             Dbg($"키 {baseKey} 무시: {string.Join("+", mods)} 와 함께 눌림 (연계 키)");
             ComboIgn = ComboIgn.Where(x => now - x.T < 3.0)

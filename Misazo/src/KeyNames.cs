@@ -66,7 +66,7 @@ public static class KeyNames
 
     // ── combo modifiers ──
     /// <summary>(modifier kind, key names, vk) in priority order.</summary>
-    public static readonly (string Kind, string[] Vks, int Vk)[] ComboMods =
+    public static readonly (string Kind, string[] Names, int Vk)[] ComboMods =
     {
         ("Ctrl", new[] { "ctrl", "ctrl_l", "ctrl_r" }, 0x11), ("Alt", new[] { "alt", "alt_l", "alt_r", "alt_gr" }, 0x12),
         ("Shift", new[] { "shift", "shift_l", "shift_r" }, 0x10), ("Tab", new[] { "tab" }, 0x09), ("Caps", new[] { "caps_lock" }, 0x14),
@@ -78,8 +78,8 @@ public static class KeyNames
         // Null becomes an empty string, which matches no entry and returns null; lowercasing lets
         // "Ctrl_R" resolve to "Ctrl".
         string low = (n ?? "").ToLowerInvariant();
-        foreach (var (Kind, Vks, _) in ComboMods)
-            if (Vks.Contains(low)) return Kind;
+        foreach (var (kind, names, _) in ComboMods)
+            if (names.Contains(low)) return kind;
         return null;
     }
 

@@ -29,9 +29,9 @@ public sealed class Pending
     public double Left;
     public bool Chat;
     /// <summary>
-    /// Null until set; otherwise it pairs a time and a cast flag with dt.
+    /// Null until a tentative start; otherwise the skill's Until, Unk and DebuffUntil before it.
     /// </summary>
-    public (double t, bool cast, double dt)? Tent;
+    public (double Until, bool Unk, double DebuffUntil)? Tent;
 }
 
 public sealed class MsgEvent
