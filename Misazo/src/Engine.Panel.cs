@@ -281,7 +281,7 @@ public sealed partial class Engine
 
         // 이름을 못 읽은 줄을 방금 누른 스킬에 맞춰 이름 모양을 배움
         var unkIdx = Enumerable.Range(0, lines.Count)
-            .Where(i => lines[i].Name == null && lines[i].Sec is int && !(lines[i].NameMask.Width < 20)).ToList();
+            .Where(i => lines[i].Name == null && lines[i].Sec is int && lines[i].NameMask.Width >= 20).ToList();
         // Only cooling skills with a hotkey and no name image of any kind, whose line is not
         // already named this read.
         var unnamed = Skills.Where(sk => sk.Cd > 0 && sk.Hk != "" && !seen.ContainsKey(sk.N) && !PanelReader.HasBuiltin(sk.N) && !PanelNames.ContainsKey(sk.N)).ToList();
@@ -466,21 +466,21 @@ public sealed partial class Engine
                 // above the cooldown.
                 int? sec = line.Sec is int s0 && (owned ? s0 <= 3600 : s0 <= CdOf(sk) + 5) ? s0 : null;
                 double tol = owned && PanelK > 1 ? 0.75 : 1.5;
-                if (PanelK > 1 && owned && sec is int px)
+                if (PanelK > 1 && owned && sec is int ps)
                 {
                     // 초가 바뀐 순간으로 맞춤
-                    if (st.On && st.LastSec == px + 1 && t - st.LastT <= 0.25 && sk.Until > t)
+                    if (st.On && st.LastSec == ps + 1 && t - st.LastT <= 0.25 && sk.Until > t)
                     {
-                        double edge = t + px - (t - st.LastT) / 2;
+                        double edge = t + ps - (t - st.LastT) / 2;
                         double gap = Math.Abs(sk.Until - edge);
                         if (gap > 0.1 && gap <= 1.5)
                         {
-                            if (gap > 0.45) Dbg($"게임 패널: {sk.N} {px}초로 바뀐 순간에 맞춤 (바는 {rem:0.0}초였음)");
+                            if (gap > 0.45) Dbg($"게임 패널: {sk.N} {ps}초로 바뀐 순간에 맞춤 (바는 {rem:0.0}초였음)");
                             sk.Until = edge;
                             rem = sk.Until - t;
                         }
                     }
-                    st.LastSec = px;
+                    st.LastSec = ps;
                     st.LastT = t;
                 }
                 else st.LastSec = -1;

@@ -147,11 +147,11 @@ public sealed class ExpTracker
     /// <summary>새 숫자가 기존 숫자 안에 들어 있거나, 같은 길이에서 한 글자만 다르면 잘못 읽은 꼴로 본다.</summary>
     public static bool LooksMisread(long a, long v)
     {
-        string i = a.ToString(), n = v.ToString();
-        if (i.Contains(n, StringComparison.Ordinal)) return true;
-        if (i.Length != n.Length) return false;
+        string sa = a.ToString(), sv = v.ToString();
+        if (sa.Contains(sv, StringComparison.Ordinal)) return true;
+        if (sa.Length != sv.Length) return false;
         int d = 0;
-        for (int k = 0; k < i.Length; k++) if (i[k] != n[k]) d++;
+        for (int k = 0; k < sa.Length; k++) if (sa[k] != sv[k]) d++;
         return d <= 1;
     }
 
@@ -192,7 +192,7 @@ public sealed class ExpTracker
         string s;
         if (v >= 1e8)
         {
-            s = Py1f(v / 1e8) + "억";
+            s = Fmt1(v / 1e8) + "억";
             if (v >= 1e10) s = s.Replace(".0억", "억");
         }
         else if (v >= 10000)
@@ -207,7 +207,7 @@ public sealed class ExpTracker
     }
 
     /// <summary>소수 첫째 자리까지 짝수 쪽으로 반올림한 문자열.</summary>
-    public static string Py1f(double q)
+    public static string Fmt1(double q)
     {
         // Writes 40 fixed decimals so that the tie test below sees the digits past the first
         // decimal, not an early-rounded string.
@@ -414,7 +414,7 @@ public sealed class ExpTracker
             Hold nh = DropHold(v, t);
             _hold = nh;
             Dbg($"경험치 숫자가 떨어짐 {FmtExp(cur)} → {FmtExp(v)}: 40억이 찬 것인지 확인 중");
-            Dbg($"  (기준 {FmtNum(cur)} → {FmtNum(v)} · 최근 읽은 값: {string.Join(", ", _raw.Skip(Math.Max(0, _raw.Count - HuntLogMax)).Select(x => (x.T - t).ToString("0.0", CultureInfo.InvariantCulture) + "초 " + FmtNum(x.V)))}{(nh.Mass ? " · 대량 처치 직후" : "")}{(nh.Skill ? " · 스킬 키 직후" : "")}{(nh.Cut ? " · 앞자리만 빠진 꼴" : "")})");
+            Dbg($"  (기준 {FmtNum(cur)} → {FmtNum(v)} · 최근 읽은 값: {string.Join(", ", _raw.Skip(Math.Max(0, _raw.Count - 10)).Select(x => (x.T - t).ToString("0.0", CultureInfo.InvariantCulture) + "초 " + FmtNum(x.V)))}{(nh.Mass ? " · 대량 처치 직후" : "")}{(nh.Skill ? " · 스킬 키 직후" : "")}{(nh.Cut ? " · 앞자리만 빠진 꼴" : "")})");
             // Logs raw readings for the next 3 seconds so that the outcome of the hold can be
             // traced.
             _rawLogUntil = t + 3;
@@ -445,7 +445,7 @@ public sealed class ExpTracker
             if (rt >= tl && refV <= rv && rv <= refV + Big)
             {
                 refV = rv;
-                gap = t - rt - 0.5;
+                gap = t - rt - Every;
             }
         }
         // Widens the context windows by however much the last reading interval exceeded 0.75 s.
