@@ -89,10 +89,10 @@ public static class FailNum
             // step runs 0, 1, −1, 2, −2, …, 12, −12, so scales from 0.928·s0 to 1.072·s0 are
             // tried, nearest first, and the first success wins.
             int step = (pass + 1) / 2 * (pass % 2 == 1 ? 1 : -1);
-            int? val = ReadAt(on, w, h, s0 * (1 + 0.006 * step), out var w1);
+            int? val = ReadAt(on, w, h, s0 * (1 + 0.006 * step), out var why1);
             if (val != null) return val;
             // Only the failure at the nominal scale is reported.
-            if (pass == 0) why = w1;
+            if (pass == 0) why = why1;
         }
         dbg?.Invoke("  못 씀 글 숫자를 못 읽음: " + why);
         return null;
@@ -103,12 +103,12 @@ public static class FailNum
         why = "";
         // The first glyph is searched for near the left edge. gy is the y of the glyph's top ink
         // row.
-        double xLo = -2.2 * s, xHi = 0.6 * s, yLo = -0.8 * s, yHi = MinScale * s;
+        double xLo = -2.2 * s, xHi = 0.6 * s, yLo = -0.8 * s, yHi = 1.6 * s;
         int n = 0;
         for (int k = 0; ; k++)
         {
-            var f = Fit(on, w, h, s, xLo, xHi, yLo, yHi, k == 0, out var w1);
-            if (f == null) { why = $"{k + 1}번째 글자: {w1}"; return null; }
+            var f = Fit(on, w, h, s, xLo, xHi, yLo, yHi, k == 0, out var why1);
+            if (f == null) { why = $"{k + 1}번째 글자: {why1}"; return null; }
             if (f.Value.sym == SymCho)
             {
                 // 「초」 바로 뒤 띠에 잉크가 있으면 읽지 않는다.
@@ -141,7 +141,7 @@ public static class FailNum
         // gives about 47 x positions.
         double dx = s * 0.06;
         // The first glyph may only be a digit, so the 「초」 template is left out of the search.
-        int nc = first ? 10 : 11;
+        int nc = first ? SymCho : Tpl.Length;
         int[] best = new int[nc];
         Array.Fill(best, int.MaxValue);
         double[] sgx = new double[nc], sgy = new double[nc];
@@ -152,7 +152,7 @@ public static class FailNum
         for (double x0 = xLo; x0 <= xHi + 1e-9; x0 += dx)
         {
             Array.Clear(strip);                     // x0부터 12칸의 세로 띠: 행마다 잉크가 있는 열의 비트
-            for (int col = 0; col < NY; col++)
+            for (int col = 0; col < CW; col++)
             {
                 // Each cell column is sampled at the image column under its centre. Columns
                 // outside the image read as blank.
@@ -208,7 +208,7 @@ public static class FailNum
     static string Name(int k) => k == SymCho ? "초" : k.ToString();
 
     /// <summary>격자 밖이거나 글리프(<paramref name="rows"/>)가 비운 칸에 떨어지는 잉크 픽셀 수.</summary>
-    static int Orphans(bool[] on, int w, int h, double s, double x0, double gy, int nx, int[] rows, bool first)
+    static int Orphans(bool[] on, int w, int h, double s, double x0, double top, int nx, int[] rows, bool first)
     {
         // For the first glyph the scan starts at x = 0, so any ink left of the number is
         // penalised. Later glyphs start at the first pixel whose centre is at or past x0.
@@ -219,9 +219,8 @@ public static class FailNum
         int bad = 0;
         for (int y = 0; y < h; y++)
         {
-            // gy here is the grid top. The whole image height is scanned, so ink above or below
-            // the grid always counts.
-            int r = (int)Math.Floor((y + 0.5 - gy) / s);
+            // The whole image height is scanned, so ink above or below the grid always counts.
+            int r = (int)Math.Floor((y + 0.5 - top) / s);
             int fill = r >= 0 && r < NY ? rows[r] : 0;
             for (int x = xl; x < xr; x++)
                 if (on[y * w + x])
@@ -558,15 +557,15 @@ public sealed class RgbImage
         var image = new RgbImage(bmp.Width, bmp.Height);
         // Redrawing into 32bppArgb with SourceCopy and nearest-neighbour converts any source
         // format to 4 bytes per pixel at 1:1.
-        using (var rgb = new System.Drawing.Bitmap(bmp.Width, bmp.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
+        using (var argb = new System.Drawing.Bitmap(bmp.Width, bmp.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
         {
-            using (var graphics = System.Drawing.Graphics.FromImage(rgb))
+            using (var graphics = System.Drawing.Graphics.FromImage(argb))
             {
                 graphics.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
                 graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
                 graphics.DrawImage(bmp, new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height));
             }
-            var data = rgb.LockBits(new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            var data = argb.LockBits(new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             var row = new byte[bmp.Width * 4];
             for (int y = 0; y < bmp.Height; y++)
             {
@@ -581,7 +580,7 @@ public sealed class RgbImage
                     image.Data[s + 2] = row[x * 4];
                 }
             }
-            rgb.UnlockBits(data);
+            argb.UnlockBits(data);
         }
         return image;
     }

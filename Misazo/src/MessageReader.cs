@@ -31,10 +31,6 @@ public sealed class LineInfo
 /// <summary>Reads and classifies the lines of a captured chat log region.</summary>
 public static class MessageReader
 {
-    /// <summary>
-    /// Also serves in ReadLines as the minimum band height, so a line needs at least 9 rows with
-    /// ink.
-    /// </summary>
     private const int GyeokGap = 9;           // clean ≥9px separator before the gyeok glyph
     /// <summary>
     /// Public and appended to from outside; every reader takes a lock on this list before reading
@@ -193,7 +189,7 @@ public static class MessageReader
     {
         var m = TextMask(reg);
         int w = m.Width;
-        var colMax = m.ResizeBox(1, m.Height).Data;       // per-row mean ink
+        var rowMean = m.ResizeBox(1, m.Height).Data;       // per-row mean ink
         // With w=255 the gate is 2, so a row needs the mean of about two fully inked pixels; for
         // any w above 510 the gate stays at 1.
         int gate = Math.Max(1, (int)(510.0 / w));         // v_min = 2.0 in 255-sum units
@@ -203,11 +199,11 @@ public static class MessageReader
         // Running y one step past the last row closes a band that reaches the bottom edge.
         for (int y = 0; y <= m.Height; y++)
         {
-            bool ink = y < m.Height && colMax[y] >= gate;
+            bool ink = y < m.Height && rowMean[y] >= gate;
             if (ink && rs == null) rs = y;
             else if (!ink && rs != null)
             {
-                if (y - rs.Value >= GyeokGap) bands.Add((rs.Value, y - 1));
+                if (y - rs.Value >= 9) bands.Add((rs.Value, y - 1));
                 rs = null;
             }
         }
@@ -288,19 +284,18 @@ public static class MessageReader
             {
                 // leftover name region: the line's text left of the scaled ok window, cropped to its ink
                 // and normalized to height 22.
-                double du = hLine / 22.0;
                 // 130 is the ok template width, so this cuts off exactly the scaled ok window and
                 // leaves the name; the crop is at least 2 columns wide.
-                int dscan = Math.Max(20, (int)(130 * du));
+                int dscan = Math.Max(20, (int)(130 * u));
                 var chk = m.Crop(x0, a, Math.Max(x0 + 2, x1 + 1 - dscan), b + 1);
                 var bb = chk.GetBBox();
                 if (bb != null)
                 {
-                    chk = chk.Crop(bb.Value.Item1, bb.Value.Item2, bb.Value.Item3, bb.Value.Item4);
+                    chk = chk.Crop(bb.Value.x0, bb.Value.y0, bb.Value.x1, bb.Value.y1);
                     // Keeps the aspect ratio at height 22, e.g. a 40px-wide name on a 20px line
                     // becomes 44 wide.
-                    var nh = Math.Max(1, (int)Math.Round(chk.Width * 22.0 / hLine));  // px→height scale
-                    info.NameSig = chk.ResizeBox(nh, 22).Threshold(90);
+                    var nw = Math.Max(1, (int)Math.Round(chk.Width * 22.0 / hLine));  // px→height scale
+                    info.NameSig = chk.ResizeBox(nw, 22).Threshold(90);
                 }
                 bool gyeokActive;
                 // The gyeok check is skipped entirely when neither the built-in list nor GyeokTpl
@@ -336,14 +331,14 @@ public static class MessageReader
             int txStart = x2 + 1 - sw2;
             int rwx = Math.Max(1, txStart - 2);           // text run ends before the window start - 2
             var runm = m.Crop(0, a2, rwx, b2 + 1).ResizeBox(rwx, 1).Data;
-            int runStart = -1;
+            int runEnd = -1;
             // Keeps the rightmost ink column left of the window, which is the end of the text
             // before the buffon part.
-            for (int x = 0; x < rwx; x++) if (runm[x] > 0) runStart = x;
+            for (int x = 0; x < rwx; x++) if (runm[x] > 0) runEnd = x;
             // The run must end beyond the scaled PaTail width so a full tail window fits left of
             // it.
-            if (runStart >= 0 && runStart > PaTail.Px * lh / 22.0)
-                tailOk = TailScore(m, a2, b2, runStart, PaTail.Px, PaTail.B64) >= 0.7;
+            if (runEnd >= 0 && runEnd > PaTail.Px * lh / 22.0)
+                tailOk = TailScore(m, a2, b2, runEnd, PaTail.Px, PaTail.B64) >= 0.7;
             if (!tailOk && ti > 0)                        // wrapped continuation line: evidence one line up
             {
                 var prev = result[ti - 1];

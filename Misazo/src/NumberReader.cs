@@ -76,18 +76,18 @@ public static class NumberReader
         bool has = false;
         foreach (var (y0, y1) in bands)
         {
-            double gsum = 0, rsum = 0;
+            double rsum = 0, bsum = 0;
             int npx = w * (y1 - y0);
             for (int y = y0; y < y1; y++)
                 for (int x = 0; x < w; x++)
                 {
                     int p = (y * w + x) * 3;
-                    gsum += img.Data[p];
-                    rsum += img.Data[p + 2];
+                    rsum += img.Data[p];
+                    bsum += img.Data[p + 2];
                 }
             // The score is the band's mean of channel 2 minus its mean of channel 0 over the full
             // width. The highest score wins, and the first band wins ties.
-            double s = rsum / npx - gsum / npx;
+            double s = bsum / npx - rsum / npx;
             if (!has || s > b.s) { b = (s, y0, y1); has = true; }
         }
         int a = Math.Max(0, b.y0 - 2), z = Math.Min(h, b.y1 + 2);
@@ -128,8 +128,8 @@ public static class NumberReader
         int maxH = parts.Max(p => p.y1 - p.y0);
         // If the tallest piece is under 6 rows, nothing is readable as a digit.
         if (maxH < 6) return null;
-        string id = "";
-        var lines = new List<string> { "" };
+        string digits = "";
+        var groups = new List<string> { "" };
         foreach (var (x0, x1, y0, y1) in parts)
         {
             int pw = x1 - x0, ph = y1 - y0;
@@ -137,7 +137,7 @@ public static class NumberReader
             // start a new group, unless the current group is still empty.
             if (ph < maxH * 0.6)
             {
-                if (ph <= maxH * 0.45 && lines[lines.Count - 1] != "") lines.Add("");
+                if (ph <= maxH * 0.45 && groups[groups.Count - 1] != "") groups.Add("");
                 continue;
             }
             string ch;
@@ -161,23 +161,23 @@ public static class NumberReader
                 if (best!.Value.s > 14) return null;
                 ch = best.Value.t;
             }
-            id += ch;
-            lines[lines.Count - 1] += ch;
+            digits += ch;
+            groups[groups.Count - 1] += ch;
         }
-        if (id == "") return null;
+        if (digits == "") return null;
         // For example, groups "12","345" are accepted as "12345", while "12","34" or "1234","567"
         // return null.
-        if (lines.Count > 1 && lines.Skip(1).Any(g => g.Length != 3 || lines[0].Length < 1 || lines[0].Length > 3)) return null;
+        if (groups.Count > 1 && groups.Skip(1).Any(g => g.Length != 3 || groups[0].Length < 1 || groups[0].Length > 3)) return null;
         // Leading zeros are dropped, so "007" gives "7" and "000" gives "0".
-        string v = id.TrimStart('0');
+        string v = digits.TrimStart('0');
         return v == "" ? "0" : v;
     }
 
     public static long? Read(RgbImage img)
     {
-        string? id = ReadDigits(img);
+        string? digits = ReadDigits(img);
         // Capping at 18 digits keeps long.Parse from overflowing.
-        return id is null || id.Length > 18 ? null : long.Parse(id);
+        return digits is null || digits.Length > 18 ? null : long.Parse(digits);
     }
 
     /// <summary>숫자 글리프 6×8 템플릿. 폭/높이 비가 0.5 미만인 조각은 템플릿 없이 '1'로 본다.</summary>

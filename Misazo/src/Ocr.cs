@@ -135,7 +135,7 @@ public static class Ocr
         var crop = m.Crop(xs0, a, Math.Max(xs0 + 2, x1 + 1 - cutoff), b + 1);
         var bb = crop.GetBBox();
         if (bb is null) return null;
-        crop = crop.Crop(bb.Value.Item1, bb.Value.Item2, bb.Value.Item3, bb.Value.Item4);
+        crop = crop.Crop(bb.Value.x0, bb.Value.y0, bb.Value.x1, bb.Value.y1);
         // Width is scaled by 22/inkH and height forced to 22, then binarized at 90.
         return crop.ResizeBox(Math.Max(1, (int)Math.Round(crop.Width * 22.0 / inkH)), 22).Threshold(90);
     }
