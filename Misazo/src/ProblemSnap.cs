@@ -91,7 +91,7 @@ public static class ProblemSnap
                     // Groups always includes group 0, so a count above 1 means the pattern has its
                     // own capture.
                     var skill = m.Groups.Count > 1 ? m.Groups[1].Value : null;
-                    if (skill != null && skill.Length > DayMax) skill = skill[..DayMax];   // 너무 긴 이름은 자름(가비지 방지)
+                    if (skill != null && skill.Length > 30) skill = skill[..30];   // 너무 긴 이름은 자름(가비지 방지)
                     Trigger(kind, skill, Now());
                     return;
                 }
@@ -228,8 +228,7 @@ public static class ProblemSnap
                 // Computed from the trigger time rather than t, so a late tick still covers the
                 // same span.
                 var (s, e) = Range(p.kind, p.tTrig);
-                var cfg0 = Cfg();
-                var cfg = cfg0 ?? new JsonObject();
+                var cfg = Cfg() ?? new JsonObject();
                 // A request dropped here has already used up its quota and cooldown.
                 if (!Settings.Bool(cfg, "snap_send", false)) continue;       // 꺼져 있으면 보내지 않음
                 // Without an app-supplied Context, a default is built from cfg's job, or from the

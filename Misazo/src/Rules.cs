@@ -139,7 +139,7 @@ public sealed class Rules
         if (g0 != first) return;                                 // 사용자가 자리를 바로잡았으면 그 값을 쓴다
         // Finds the first db entry with the same name in the raw table; an unknown job or name
         // gives null, and the method returns.
-        var cand = ((Root["jobs"]?[job])?["db"] as JsonArray)?
+        var cand = (Root["jobs"]?[job]?["db"] as JsonArray)?
             .FirstOrDefault(d => d?["n"]?.GetValue<string>() == n);
         var g1 = cand?["g"];
         if (g1 == null) return;                                  // 표가 아직 못 정한 스킬 (기본)

@@ -117,7 +117,7 @@ public sealed class Settings
             s.Raw["ver"] = 6;
         }
         // per-skill: the rules table's cd overrides the saved cd
-        foreach (var so in s.Raw["skills"]!.AsArray().OfType<JsonObject>()!)
+        foreach (var so in s.Raw["skills"]!.AsArray().OfType<JsonObject>())
         {
             string nm = so["n"]?.GetValue<string>() ?? "";
             foreach (var (n, cd) in rules.Db)
@@ -264,7 +264,7 @@ public sealed class Settings
 
 /// <summary>Raw JsonObject 위의 Dictionary 뷰 —
 /// 읽기는 문자열 값만 열거, 쓰기는 원소별로 트리에 직접 기록.</summary>
-public sealed class SyncDict : System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<string, string>>
+public sealed class SyncDict : IEnumerable<KeyValuePair<string, string>>
 {
     readonly JsonObject _o;
     public SyncDict(JsonObject raw, string key)
@@ -280,8 +280,8 @@ public sealed class SyncDict : System.Collections.Generic.IEnumerable<System.Col
         get => _o[k]!.GetValue<string>();
         set => _o[k] = value;
     }
-    public System.Collections.Generic.IEnumerator<System.Collections.Generic.KeyValuePair<string, string>> GetEnumerator()
-        => _o.Where(kv => kv.Value is JsonValue v && v.TryGetValue<string>(out _)).Select(kv => System.Collections.Generic.KeyValuePair.Create(kv.Key, kv.Value!.GetValue<string>())).GetEnumerator();
+    public IEnumerator<KeyValuePair<string, string>> GetEnumerator()
+        => _o.Where(kv => kv.Value is JsonValue v && v.TryGetValue<string>(out _)).Select(kv => KeyValuePair.Create(kv.Key, kv.Value!.GetValue<string>())).GetEnumerator();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
 

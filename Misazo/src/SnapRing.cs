@@ -93,7 +93,7 @@ public sealed class SnapRing
     /// </summary>
     void DropOldestFrame()
     {
-        var (ot, oi, oh) = _frames[0];
+        var (_, oi, _) = _frames[0];
         _frames.RemoveAt(0);
         if (oi is null) return;
         if (_frames.Count > 0 && _frames[0].Img is null)
@@ -216,7 +216,7 @@ public sealed class SnapSender
         var name = Path.GetFileNameWithoutExtension(path);
         // The text before the first '_' is the timestamp and is skipped.
         string rest = name.IndexOf('_') is var i && i >= 0 ? name[(i + 1)..] : name;
-        int t = rest.IndexOf('~'); if (t >= 0) rest = rest[..t];
+        int cut = rest.IndexOf('~'); if (cut >= 0) rest = rest[..cut];
         string? kind = null;
         // Example: with known labels x and x_y, the rest x_y_Blade matches both, the longer x_y
         // wins and Blade becomes the skill. A skill containing '_' stays whole, since it is the
@@ -394,7 +394,7 @@ public static class Telemetry
     {
         var d = new Dictionary<string, object?>
         {
-            ["iid"] = cfg.ContainsKey("iid") ? cfg["iid"]?.ToString() ?? "" : "",
+            ["iid"] = cfg["iid"]?.ToString() ?? "",
             ["v"] = Updater.AppVersion,
             ["job"] = cfg["job"]?.ToString() ?? "전사",
             ["cfg"] = new Dictionary<string, object?> { ["scan_ms"] = (int)Settings.Num(cfg["scan_ms"], 25),
@@ -431,8 +431,7 @@ public static class Telemetry
             using var r = http.Send(req);
             if (r.IsSuccessStatusCode) return true;
             // 보낼 수 없이 영구 실패인 요청(이벤트가 커져 400/413 등)은 재시도하지 않고 버린다
-            bool drop = r.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.RequestEntityTooLarge;
-            if (drop) return false; // 같은 400/413을 계속 다시 보내지 않도록 이번 통계·이벤트는 버린다
+            if (r.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.RequestEntityTooLarge) return false; // 같은 400/413을 계속 다시 보내지 않도록 이번 통계·이벤트는 버린다
         }
         catch { }
         // On failure the counts are added to anything recorded meanwhile. The snapshot's events go
