@@ -82,7 +82,7 @@ internal static class BarLayout
         }
         else body = Line(main, z);
 
-        var parts = new List<(Blk b, int gap, int marL, int marT, int marB, bool stretch)>();
+        var parts = new List<(Blk b, int gap, int marR, int marT, int marB, bool stretch)>();
         if (ult.Count > 0) parts.Add((Line(ult, z * 3 / 2), 0, gap, 0, 0, false));
         if (main.Count > 0) parts.Add((body, 0, gap, 0, 0, false));
         if (buff.Count > 0)

@@ -43,7 +43,7 @@ internal sealed class Blk
 
     public static Blk Space(int w, int h) => new Blk { W = w, H = h };
 
-    public static Blk Row(IEnumerable<(Blk b, int gap, int marL, int marT, int marB, bool stretch)> kids)
+    public static Blk Row(IEnumerable<(Blk b, int gap, int marR, int marT, int marB, bool stretch)> kids)
     {
         var list = kids.ToList();
         // Row height is the tallest child plus its top and bottom margins, and an empty row is
@@ -59,8 +59,8 @@ internal sealed class Blk
                 ? k.marT
                 : k.marT + ((blk.H - k.marT - k.marB - k.b.H) / 2);
             blk.Put(k.b, x, dy);
-            // marL is added after the child's width, so it spaces the next child.
-            x += k.b.W + k.marL;
+            // marR is added after the child's width, so it spaces the next child.
+            x += k.b.W + k.marR;
         }
         blk.W = x;
         return blk;
@@ -84,21 +84,21 @@ internal sealed class Blk
 
     public static Blk Grid(IEnumerable<(int r, int c, Blk b, int marL, int marT, bool stretch)> kids)
     {
-        var K = kids.ToList();
+        var list = kids.ToList();
         var blk = new Blk();
-        if (K.Count == 0) return blk;
+        if (list.Count == 0) return blk;
 
-        int w = K.Max(k => k.r) + 1, hh = K.Max(k => k.c) + 1;
-        var cols = new int[hh];
-        var rows = new int[w];
-        foreach (var k in K)
+        int nrow = list.Max(k => k.r) + 1, ncol = list.Max(k => k.c) + 1;
+        var cols = new int[ncol];
+        var rows = new int[nrow];
+        foreach (var k in list)
         {
             // Column width counts marL on both sides, while row height adds only marT.
             cols[k.c] = Math.Max(cols[k.c], k.b.W + 2 * k.marL);
             rows[k.r] = Math.Max(rows[k.r], k.b.H + k.marT);
         }
 
-        foreach (var k in K)
+        foreach (var k in list)
         {
             int left = cols.Take(k.c).Sum();
             int top = rows.Take(k.r).Sum();

@@ -12,7 +12,6 @@ using System.Drawing.Drawing2D;
 using System.Text.Json.Nodes;
 using Misazo;
 using Misazo.Art;
-using Art = Misazo.Art;
 
 /// <summary>설정 창. 화면은 전부 직접 그린다 (양피지 느낌).
 /// NoActivate 이면 띄울 때 포커스를 가져가지 않는다.</summary>
@@ -225,7 +224,7 @@ internal sealed class SettingsForm : Form
         var scr = Screen.FromControl(bar).Bounds;
         // Fit the 1200×780 design into the screen with margins. For 1366×768: 1306/1200=1.088 and
         // 618/780=0.792, so K=0.792. A 1920×1080 screen gives 1.19, which is clamped to 1.15.
-        K = Math.Max(0.7, Math.Min(1.15, Math.Min((scr.Width - 60) / 1200.0, (scr.Height - 150) / 780.0)));
+        K = Math.Max(0.7, Math.Min(1.15, Math.Min((scr.Width - 60) / (double)BW, (scr.Height - 150) / (double)BH)));
         Text = "봉황 쿨타임 설정";
         Icon = bar.Icon;
         FormBorderStyle = FormBorderStyle.FixedSingle;
@@ -236,7 +235,7 @@ internal sealed class SettingsForm : Form
         // clamped so the window never starts left of the screen.
         Location = new Point(scr.X + Math.Max(0, (scr.Width - Width) / 2), scr.Y + 10);
         DoubleBuffered = true;
-        BackColor = Art.Pix.Hex("#3e2210");
+        BackColor = Pix.Hex("#3e2210");
         KeyPreview = true;
         // StartTab "order" has no tab of its own. It opens the look tab with the one-row editor
         // already shown.
@@ -483,7 +482,7 @@ internal sealed class SettingsForm : Form
     /// Builds the drawing description of a skill row. The colour falls back to grey unless "c"
     /// holds exactly three numbers, and the glyph falls back to the name's first character.
     /// </summary>
-    internal static Misazo.Art.SkillLook Look(JsonObject o)
+    internal static SkillLook Look(JsonObject o)
     {
         var n = N(o);
         var c = Color.FromArgb(90, 90, 90);
@@ -509,11 +508,11 @@ internal sealed class SettingsForm : Form
     private void TxG(Graphics g, double x, double y, string s, double size, bool bold, string fill, string anchor = "w")
     {
         // w = 왼쪽 가운데 기준, 그 외 = 가운데 기준
-        if (anchor == "w") Misazo.Art.UiArt.Text(g, S(x) + 4, S(y), s, size * K, bold, Misazo.Art.Pix.Hex(fill), "lm");
-        else Misazo.Art.UiArt.Text(g, S(x), S(y), s, size * K, bold, Misazo.Art.Pix.Hex(fill), "mm");
+        if (anchor == "w") UiArt.Text(g, S(x) + 4, S(y), s, size * K, bold, Pix.Hex(fill), "lm");
+        else UiArt.Text(g, S(x), S(y), s, size * K, bold, Pix.Hex(fill), "mm");
     }
     /// <summary>네모글씨(픽셀 폰트) 가로 폭</summary>
-    private double TxW(string s, double size, bool bold) => (Misazo.Art.UiArt.TextWidth(s, size * K, bold) + 8) / K;
+    private double TxW(string s, double size, bool bold) => (UiArt.TextWidth(s, size * K, bold) + 8) / K;
     /// <summary>
     /// Large boxes filled with a parchment colour from Parch, or with the dark board colour, use
     /// carved bitmaps. Everything else, including any box under 30×18, uses a plain rounded box.
@@ -529,23 +528,23 @@ internal sealed class SettingsForm : Form
                 // scaled, and never under 2 px.
                 bool dark = fill == "#2a1208";
                 int rw = Math.Max(2, S(dark ? 4.0 : ow >= 3 ? 3.0 : 2.0));
-                Im(dark ? Art.UiArt.Carved(S(w), S(h), rw, Art.UiArt.Face.Bottom,
-                        Color.FromArgb(34, 16, 6), Color.FromArgb(52, 26, 10), Art.Pix.Hex(outline ?? "#b8884a"), Math.Min(4, r), true, false, K)
-                    : Art.UiArt.Carved(S(w), S(h), rw, Art.UiArt.Face.Parchment,
-                        face, face, Art.Pix.Hex(outline ?? "#b8884a"), Math.Min(4, r), false, false, K), x, y);
+                Im(dark ? UiArt.Carved(S(w), S(h), rw, UiArt.Face.Bottom,
+                        Color.FromArgb(34, 16, 6), Color.FromArgb(52, 26, 10), Pix.Hex(outline ?? "#b8884a"), Math.Min(4, r), true, false, K)
+                    : UiArt.Carved(S(w), S(h), rw, UiArt.Face.Parchment,
+                        face, face, Pix.Hex(outline ?? "#b8884a"), Math.Min(4, r), false, false, K), x, y);
                 return;
             }
         // Without an outline the border width is 0. With one it is the scaled width, at least 1
         // px.
-        Im(UiArt.RBox(S(w), S(h), Math.Max(1, S(r)), Art.Pix.Hex(fill), outline == null ? null : Art.Pix.Hex(outline), outline == null ? 0 : Math.Max(1, S(ow))), x, y);
+        Im(UiArt.RBox(S(w), S(h), Math.Max(1, S(r)), Pix.Hex(fill), outline == null ? null : Pix.Hex(outline), outline == null ? 0 : Math.Max(1, S(ow))), x, y);
     }
     /// <summary>깨끗한 X 표시 — 네모글씨 X 는 칸 가운데에 안 놓인다</summary>
     private void XMark(Graphics g, double cx, double cy, double r, string col, double wd = 2)
     {
         // Each endpoint is scaled separately so both diagonals stay symmetric about the scaled
         // centre.
-        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        using var pen = new Pen(Misazo.Art.Pix.Hex(col), (float)Math.Max(1, S(wd))) { StartCap = LineCap.Round, EndCap = LineCap.Round };
+        g.SmoothingMode = SmoothingMode.AntiAlias;
+        using var pen = new Pen(Pix.Hex(col), Math.Max(1, S(wd))) { StartCap = LineCap.Round, EndCap = LineCap.Round };
         g.DrawLine(pen, S(cx - r), S(cy - r), S(cx + r), S(cy + r));
         g.DrawLine(pen, S(cx - r), S(cy + r), S(cx + r), S(cy - r));
     }
@@ -574,7 +573,7 @@ internal sealed class SettingsForm : Form
         var b = new Btn { R = Rs(x, y, w, h), Label = label, Kind = kind, Fs = size * K };
         _live.Add(g =>
         {
-            g.DrawImageUnscaled(Misazo.Art.UiArt.PlaqueText(b.R.Width, b.R.Height, b.Label, b.Fs, b.Kind, b.St, K), b.R.X, b.R.Y);
+            g.DrawImageUnscaled(UiArt.PlaqueText(b.R.Width, b.R.Height, b.Label, b.Fs, b.Kind, b.St, K), b.R.X, b.R.Y);
         });
         // The hit area is 5 units larger than the drawn plaque on each side.
         var hot = AddHot(Rectangle.Inflate(b.R, S(5), S(5)));
@@ -611,8 +610,8 @@ internal sealed class SettingsForm : Form
         const double w = 48, h = 26;
         var W = S(w); var H = S(h);
         // 베어낸 슬롯은 파인 홈
-        var off = UiArt.Carved(W, H, Math.Max(2, S(3)), Art.UiArt.Face.Bottom, Color.FromArgb(52, 30, 12), Color.FromArgb(84, 50, 22), Color.FromArgb(150, 100, 46), 6, true, false, K);
-        var on = UiArt.Carved(W, H, Math.Max(2, S(3)), Art.UiArt.Face.Bottom, Color.FromArgb(255, 220, 120), Color.FromArgb(206, 144, 46), Color.FromArgb(176, 120, 44), 6, true, false, K);
+        var off = UiArt.Carved(W, H, Math.Max(2, S(3)), UiArt.Face.Bottom, Color.FromArgb(52, 30, 12), Color.FromArgb(84, 50, 22), Color.FromArgb(150, 100, 46), 6, true, false, K);
+        var on = UiArt.Carved(W, H, Math.Max(2, S(3)), UiArt.Face.Bottom, Color.FromArgb(255, 220, 120), Color.FromArgb(206, 144, 46), Color.FromArgb(176, 120, 44), 6, true, false, K);
         var knob = UiArt.Circle(S(20), Color.FromArgb(248, 232, 196), Color.FromArgb(60, 32, 12), S(2));
         int px = S(x), py = S(y);
         _live.Add(g =>
@@ -642,7 +641,7 @@ internal sealed class SettingsForm : Form
     {
         int X = S(x), Y = S(y), W = S(w), h = S(10), r12 = S(12), r24 = S(24), r7 = S(7);
         // 슬라이더 홈은 파인 홈, 그 위로 채운 막대와 손잡이가 지나간다
-        Im(UiArt.Carved(W, h, Math.Max(2, S(2)), Art.UiArt.Face.Bottom, Color.FromArgb(48, 26, 10), Color.FromArgb(88, 52, 22), Color.FromArgb(150, 100, 46), 3, true, false, K), x, y);
+        Im(UiArt.Carved(W, h, Math.Max(2, S(2)), UiArt.Face.Bottom, Color.FromArgb(48, 26, 10), Color.FromArgb(88, 52, 22), Color.FromArgb(150, 100, 46), 3, true, false, K), x, y);
         var knob = UiArt.Circle(r24, Color.FromArgb(244, 200, 90), Color.FromArgb(60, 32, 12), S(2));
         _live.Add(g =>
         {
@@ -680,9 +679,9 @@ internal sealed class SettingsForm : Form
         var box = new TextBox
         {
             BorderStyle = BorderStyle.None,
-            BackColor = Art.Pix.Hex("#fdf5e2"),
-            ForeColor = Art.Pix.Hex("#4a2d17"),
-            Font = new Font(Art.Pix.Ui("bold").Item1, (float)Math.Round(10 * K)),
+            BackColor = Pix.Hex("#fdf5e2"),
+            ForeColor = Pix.Hex("#4a2d17"),
+            Font = new Font(Pix.Ui("bold").Item1, (float)Math.Round(10 * K)),
             TextAlign = align,
             Text = (string)V[key],
         };
@@ -704,7 +703,7 @@ internal sealed class SettingsForm : Form
 
     /// <summary>글상자 바탕 그림</summary>
     private void Field(double x, double y, double w, double h = 30)
-        => Im(UiArt.Carved(S(w), S(h), Math.Max(2, S(2)), Art.UiArt.Face.Parchment, Color.FromArgb(250, 236, 204), Color.Empty, Color.FromArgb(150, 104, 50), 3, true, false, K), x, y);
+        => Im(UiArt.Carved(S(w), S(h), Math.Max(2, S(2)), UiArt.Face.Parchment, Color.FromArgb(250, 236, 204), Color.Empty, Color.FromArgb(150, 104, 50), 3, true, false, K), x, y);
 
     /// <summary>숫자 조절칸 (- 단추 · 글상자 · + 단추)</summary>
     private void Stepper(double x, double y, string key, int lo = 0, int hi = 9999)
@@ -738,8 +737,8 @@ internal sealed class SettingsForm : Form
         Field(x, y, w, 32);
         Tx(x + 16, y + 16, current, 10, true);
         int X = S(x), Y = S(y), W = S(w);
-        G!.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        using (var ar = new SolidBrush(Misazo.Art.Pix.Hex("#7e2410")))
+        G!.SmoothingMode = SmoothingMode.AntiAlias;
+        using (var ar = new SolidBrush(Pix.Hex("#7e2410")))
             G.FillPolygon(ar, new[] { new Point(X + W - S(26), Y + S(12)), new Point(X + W - S(14), Y + S(12)), new Point(X + W - S(20), Y + S(20)) });
         AddHot(new Rectangle(X, Y, W, S(32))).Down = _ => OpenPopup(X, Y + S(34), W, values, current, onPick);
     }
@@ -761,7 +760,7 @@ internal sealed class SettingsForm : Form
             var test = cur != "" ? cur + " " + word : word;
             // Checking cur != "" guarantees the first word of each line is always placed, so the
             // loop cannot stall.
-            if (cur != "" && Art.UiArt.PilLen(test, Math.Round(size * 1.35 * 3), "light") / 3.0 > width) { lines.Add(cur); cur = word; }
+            if (cur != "" && UiArt.AdvLen(test, Math.Round(size * 1.35 * 3), "light") / 3.0 > width) { lines.Add(cur); cur = word; }
             else cur = test;
         }
         if (cur != "") lines.Add(cur);
@@ -788,7 +787,7 @@ internal sealed class SettingsForm : Form
         _bg = new(S(BW), S(BH));
         using (G = Graphics.FromImage(_bg))
         {
-            G.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            G.SmoothingMode = SmoothingMode.AntiAlias;
             // 창 바탕: 옵션판 틀 한 장
             var frame = UiArt.OptFrame(S(BW), S(BH));
             // If the frame art is missing, a solid fill stands in.
@@ -796,7 +795,7 @@ internal sealed class SettingsForm : Form
             else G.Clear(Color.FromArgb(222, 160, 70));
 
             // 오른쪽: 내용을 담는 오려낸 판
-            Im(UiArt.Carved(S(BW - 226), S(BH - 134), Math.Max(5, S(9)), Art.UiArt.Face.Parchment,
+            Im(UiArt.Carved(S(BW - 226), S(BH - 134), Math.Max(5, S(9)), UiArt.Face.Parchment,
                 Color.FromArgb(222, 176, 112), Color.Empty, Color.FromArgb(170, 120, 56), 4, false, true, K), 218, 70);
 
             Header();
@@ -843,8 +842,8 @@ internal sealed class SettingsForm : Form
     private void Header()
     {
         // The icon is decoded from an embedded Base64 string and scaled to 50 units.
-        using (var icon = Art.CellArt.FromB64(Art.CellArt.AppIconB64))
-        using (var small = Art.Pix.Resize(icon, S(50), S(50), false))
+        using (var icon = CellArt.FromB64(CellArt.AppIconB64))
+        using (var small = Pix.Resize(icon, S(50), S(50), false))
             Im(small, 64, 13);  // 왼쪽 위 아이콘
         Tx(118, 30, "봉황 쿨타임 설정", 15, true, CTitle);
         Tx(118, 51, $"v{Rules.Root["consts"]["APP_VERSION"]} · 바람의나라 봉황 서버 · 은빛여우 제작", size: 8, fill: CNav);
@@ -867,7 +866,7 @@ internal sealed class SettingsForm : Form
         // The total width of all job tabs with 4-unit gaps. The separator line spans it plus 6
         // units on each side.
         var total = items.Sum(i => i.width) + 4 * (items.Count - 1);
-        using (var p = new Pen(Art.Pix.Hex("#8a5a2a"))) G!.DrawLine(p, S(x - 6), S(54), S(x + total + 6), S(54));
+        using (var p = new Pen(Pix.Hex("#8a5a2a"))) G!.DrawLine(p, S(x - 6), S(54), S(x + total + 6), S(54));
         foreach (var (name, label, ready, width) in items)
         {
             bool active = name == cur;
@@ -877,12 +876,10 @@ internal sealed class SettingsForm : Form
                 // The underline follows the bold label width. The 8-pixel padding that TxW adds is
                 // removed again.
                 var bw = TxW(label, 12, true) - 8 / K;
-                using (var hb = new SolidBrush(Misazo.Art.Pix.Hex(CTitle)))
+                using (var hb = new SolidBrush(Pix.Hex(CTitle)))
                     G!.FillRectangle(hb, S(x + width / 2.0 - bw / 2 - 2), S(50), S(bw + 4), Math.Max(2, S(3)));  // 밑줄
             }
-            var nm = name;
-            // nm is copied per iteration so each click handler keeps its own job name.
-            Clickable(Rs(x, 20, width, 34), () => SetJob(nm));
+            Clickable(Rs(x, 20, width, 34), () => SetJob(name));
             x += width + 4;
         }
         Tx(864, 36, "설정은 직업마다 따로 저장됩니다", 8, false, CNav);
@@ -907,13 +904,12 @@ internal sealed class SettingsForm : Form
             {
                 var scroll = UiArt.Scroll(S(204), S(34));
                 if (scroll != null) Im(scroll, 6, y + 1);
-                else Im(UiArt.Carved(S(194), S(54), Math.Max(3, S(4)), Art.UiArt.Face.Parchment,
+                else Im(UiArt.Carved(S(194), S(54), Math.Max(3, S(4)), UiArt.Face.Parchment,
                     Color.FromArgb(240, 212, 160), Color.Empty, Color.FromArgb(196, 146, 64), 3, false, false, K), 10, y);
             }
             Tx(40, y + 18, nm, 11, true, sel ? CTitle : CNav);
             Tx(40, y + 43, sub, 8, fill: sel ? CNav : CNavSub);
-            var key = k;
-            Clickable(Rs(12, y, 186, 54), () => SetTab(key));
+            Clickable(Rs(12, y, 186, 54), () => SetTab(k));
             y += 60;
         }
         // The connection panel at the bottom left. Its three rows line up with the three entries
@@ -981,13 +977,13 @@ internal sealed class SettingsForm : Form
     private void DrawLamps(Graphics g)
     {
         bool?[] s = LampStates();
-        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        g.SmoothingMode = SmoothingMode.AntiAlias;
         foreach (var (r, i) in _lamps)
         {
             var st = s[i];
             var (fill, edge) = st == true ? ("#2e9a4a", "#1d6a30") : st == false ? ("#c0392b", "#7a1a10") : (null, "#a8741e");
-            if (fill != null) using (var b = new SolidBrush(Art.Pix.Hex(fill))) g.FillEllipse(b, r);
-            using var p = new Pen(Art.Pix.Hex(edge), (float)Math.Max(1, S(2)));
+            if (fill != null) using (var b = new SolidBrush(Pix.Hex(fill))) g.FillEllipse(b, r);
+            using var p = new Pen(Pix.Hex(edge), Math.Max(1, S(2)));
             g.DrawEllipse(p, r);
         }
     }
@@ -1118,8 +1114,8 @@ internal sealed class SettingsForm : Form
             ("Num.", ".", 2, 5, 1, 1, true),
         };
         // The label drops the "Num" prefix, so "Num7" shows as "7".
-        foreach (var (nk, rr1, cc) in new[] { ("Num7", 1, 0), ("Num8", 1, 1), ("Num9", 1, 2), ("Num4", 2, 0), ("Num5", 2, 1), ("Num6", 2, 2), ("Num1", 3, 0), ("Num2", 3, 1), ("Num3", 3, 2) })
-            np.Add((nk, nk[3..], cc, rr1 + 1, 1, 1, true));
+        foreach (var (nk, r, c) in new[] { ("Num7", 1, 0), ("Num8", 1, 1), ("Num9", 1, 2), ("Num4", 2, 0), ("Num5", 2, 1), ("Num6", 2, 2), ("Num1", 3, 0), ("Num2", 3, 1), ("Num3", 3, 2) })
+            np.Add((nk, nk[3..], c, r + 1, 1, 1, true));
 
         // 자판에 없는 키에 놓인 스킬 (조합 키 등)
         HashSet<string> placed = main.Concat(nav).Concat(np)
@@ -1135,9 +1131,9 @@ internal sealed class SettingsForm : Form
         var step = cell_h + gap;
         // Six keyboard rows, plus one when any skill sits on a key not drawn. The board height
         // follows from that: 6×42 − 4 + 24 = 272 units without the extra row.
-        var kc0 = 6 + (others.Count > 0 ? 1 : 0);  // 줄 수에 맞춰 상자 높이를 정한다
+        var krows = 6 + (others.Count > 0 ? 1 : 0);  // 줄 수에 맞춰 상자 높이를 정한다
         var ky0 = y0 + 52;
-        var ph = kc0 * step - gap + 24;
+        var ph = krows * step - gap + 24;
         Box(x0, ky0, w, ph, "#2a1208", "#a8741e", 2, 10);
         // The editing cluster starts 15 pitches right of the main block, with one extra cell gap.
         // The numpad follows three pitches and a gap later.
@@ -1174,13 +1170,13 @@ internal sealed class SettingsForm : Form
         var tr = Rs(tx, ty, tw, cell_h);
         _trash = tr;
         // Drawn live so the fill and brighter border appear while a drag hovers over it.
-        _live.Add(g4 =>
+        _live.Add(g =>
         {
             bool hot = _drag?.Target == "trash";
-            if (hot) using (var wb = new SolidBrush(Misazo.Art.Pix.Hex("#5a1408"))) g4.FillRectangle(wb, tr);
-            using var pen = new Pen(Misazo.Art.Pix.Hex(hot ? "#ff8a70" : "#a04020"), (float)Math.Max(1, S(1))) { DashPattern = new float[] { 4, 3 } };
-            g4.DrawRectangle(pen, tr);
-            TxG(g4, tx + tw / 2, ty + cell_h / 2, "여기 놓으면 키 해제", 9, true, "#e8a080", anchor: "center");
+            if (hot) using (var wb = new SolidBrush(Pix.Hex("#5a1408"))) g.FillRectangle(wb, tr);
+            using var pen = new Pen(Pix.Hex(hot ? "#ff8a70" : "#a04020"), Math.Max(1, S(1))) { DashPattern = new float[] { 4, 3 } };
+            g.DrawRectangle(pen, tr);
+            TxG(g, tx + tw / 2, ty + cell_h / 2, "여기 놓으면 키 해제", 9, true, "#e8a080", anchor: "center");
         });
 
         // 자판에 없는 키에 놓인 스킬 (조합 · 기타 키)
@@ -1207,11 +1203,11 @@ internal sealed class SettingsForm : Form
         int rowsCol = Math.Max(1, (n + cols2 - 1) / cols2);
         // Row height is the space divided by rows, kept between 26 and 44. In the example,
         // floor(300/7) gives 42.
-        var ch2 = Math.Max(26.0, Math.Min(44.0, Math.Floor(lh / (double)rowsCol)));
+        var ch2 = Math.Max(26.0, Math.Min(44.0, Math.Floor(lh / rowsCol)));
         var w2 = (w - (cols2 - 1) * 12) / cols2;
         var known = Db().Select(N).ToHashSet();
         for (int i = 0; i < n; i++)
-            SkillRow(x0 + (double)(i / rowsCol) * (w2 + 12), lt + (i % rowsCol) * ch2, w2, ch2 - 5, i, known.Contains(N(Sk[i])));
+            SkillRow(x0 + (i / rowsCol) * (w2 + 12), lt + (i % rowsCol) * ch2, w2, ch2 - 5, i, known.Contains(N(Sk[i])));
     }
 
     /// <summary>자판 한 칸. 스킬이 놓여 있으면 끌 수 있다</summary>
@@ -1240,7 +1236,7 @@ internal sealed class SettingsForm : Form
         var o = Sk[i];
         var lk = Look(o);
         // The cooldown tier colour tints the icon and the cooldown text.
-        var tc = Misazo.Art.CellArt.TierColor(lk.Cd);
+        var tc = CellArt.TierColor(lk.Cd);
         var tcHex = $"#{tc.R:x2}{tc.G:x2}{tc.B:x2}";
 
         // 스킬 줄: 양피지 판 + 왼쪽 손잡이 점
@@ -1248,7 +1244,7 @@ internal sealed class SettingsForm : Form
         double cy = y + h / 2;
         // The icon edge is the row height minus 8, kept between 18 and 30 units.
         var ln = (int)Math.Max(18, Math.Min(30, h - 8));
-        using (var br = new SolidBrush(Misazo.Art.Pix.Hex("#b8884a")))
+        using (var br = new SolidBrush(Pix.Hex("#b8884a")))
             foreach (var xx in new[] { x + 9, x + 15 })
                 foreach (var yy in new[] { cy - 6, cy, cy + 6 })
                     G!.FillEllipse(br, (float)S(xx - 1.6), (float)S(yy - 1.6), S(xx + 1.6) - S(xx - 1.6), S(yy + 1.6) - S(yy - 1.6));
@@ -1256,15 +1252,15 @@ internal sealed class SettingsForm : Form
         ImPx(ic, S(x + 24), S(cy) - ic.Height / 2);
         // The name column gets what remains after the right-hand block (cooldown 64, hotkey 62,
         // delete 36, two 6-unit gaps) and the icon.
-        double nx = x + w - 36 - 62 - 6 - 64 - 6 - (x + 30 + ln);  // 이름 칸 폭 (쿨타임 칸 64 · 단축키 62 · 지우기 36 을 뺀 나머지)
+        double nw = x + w - 36 - 62 - 6 - 64 - 6 - (x + 30 + ln);  // 이름 칸 폭 (쿨타임 칸 64 · 단축키 62 · 지우기 36 을 뺀 나머지)
         double fs = w > 330 ? 10 : 9;
         double tw = TxW(lk.N, fs, true);
         // The font shrinks one step at a time to no smaller than 7. Names that still do not fit
         // overflow.
-        while (tw > nx && fs > 7) { fs -= 1; tw = TxW(lk.N, fs, true); }
+        while (tw > nw && fs > 7) { fs -= 1; tw = TxW(lk.N, fs, true); }
         Tx(x + 30 + ln, cy, lk.N, fs, true, "#3a1f0c");
         // The buff badge is drawn only when 40 units remain after the name.
-        if (BuffNames.Contains(lk.N) && tw + 40 <= nx)
+        if (BuffNames.Contains(lk.N) && tw + 40 <= nw)
         {
             var bx = x + 30 + ln + tw + 2;
             Box(bx, cy - 9, 34, 18, "#d8e6ff", r: 4);
@@ -1278,7 +1274,7 @@ internal sealed class SettingsForm : Form
         var others = Sk.Where(q => q != o).Select(N).ToHashSet();
         // 목록에 없는 이름이면 지금 이름을 맨 위에 둔다
         var vals = (known ? Enumerable.Empty<string>() :
-            (IEnumerable<string>)new[] { lk.N })
+            new[] { lk.N })
             .Concat(Db().Select(N).Where(nm => !others.Contains(nm)));
         var choices = vals.Append(Custom).ToList();
         // The hit area stops 176 units short of the right edge, leaving the cooldown, hotkey and
@@ -1501,7 +1497,7 @@ internal sealed class SettingsForm : Form
                     // neither built in nor already remembered.
                     var gl = _cfg.Raw["name_glyphs"] as JsonObject ?? (JsonObject)(_cfg.Raw["name_glyphs"] = new JsonObject());
                     foreach (var (nm, gray) in res.Learned)
-                        if (!Misazo.HotkeyReader.NameGlyphs.Any(x => x.Item1 == nm) && !gl.ContainsKey(nm))
+                        if (!HotkeyReader.NameGlyphs.Any(x => x.Item1 == nm) && !gl.ContainsKey(nm))
                         { gl[nm] = gray.ToPngBase64(); _bar.Log($"단축키 불러오기: {nm} 이름 모양을 기억함"); }
                 }
             }
@@ -1556,7 +1552,7 @@ internal sealed class SettingsForm : Form
         // 글자 인식으로 읽은 키는 모양도 저장해 둔다 (다음부터는 글자 인식 없이 읽힘)
         var kgs = _cfg.Raw["key_glyphs"] as JsonObject ?? (JsonObject)(_cfg.Raw["key_glyphs"] = new JsonObject());
         foreach (var r in rows)
-            if (r.How == "글자 인식" && r.Glyph != null && !Misazo.HotkeyReader.KeyGlyphs.Any(x => x.Item1 == r.Key) && !kgs.ContainsKey(r.Key))
+            if (r.How == "글자 인식" && r.Glyph != null && !HotkeyReader.KeyGlyphs.Any(x => x.Item1 == r.Key) && !kgs.ContainsKey(r.Key))
                 kgs[r.Key] = r.Glyph.ToPngBase64();
         // Db is computed once since it clones the whole list.
         var db = Db();
@@ -1585,7 +1581,7 @@ internal sealed class SettingsForm : Form
         var o = new List<string>();
         string Pairs() => string.Join(", ", Sk.Select(s => N(s) + "=" + Hk(s)));
         o.Add($"직업 {_cfg.Job} · 처음: {Pairs()}");
-        ImportFrom(Misazo.RgbImage.Load(png), q => { o.Add("확인 창 내용: " + q.Replace("\n", " / ")); return true; });
+        ImportFrom(RgbImage.Load(png), q => { o.Add("확인 창 내용: " + q.Replace("\n", " / ")); return true; });
         o.Add($"불러온 뒤: {Pairs()}");
         var keys = (_cfg.Raw["key_glyphs"] as JsonObject)?.Select(kv => kv.Key) ?? Array.Empty<string>();
         var names = (_cfg.Raw["name_glyphs"] as JsonObject)?.Select(kv => kv.Key) ?? Array.Empty<string>();
@@ -1690,11 +1686,11 @@ internal sealed class SettingsForm : Form
     {
         // Text is drawn with GDI TextRenderer and centred vertically by measuring it. Unlike the
         // pixel font helpers, the font is not scaled by K.
-        void Put(string s, Font t, string col, double x, double y)
+        void Put(string s, Font font, string col, double x, double y)
         {
-            var sz = TextRenderer.MeasureText(s, t, Size.Empty, TextFormatFlags.Left | TextFormatFlags.NoPadding);
-            TextRenderer.DrawText(g, s, t, new Point(S(x), S(y) - sz.Height / 2),
-                Misazo.Art.Pix.Hex(col), TextFormatFlags.Left | TextFormatFlags.NoPadding);
+            var sz = TextRenderer.MeasureText(s, font, Size.Empty, TextFormatFlags.Left | TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(g, s, font, new Point(S(x), S(y) - sz.Height / 2),
+                Pix.Hex(col), TextFormatFlags.Left | TextFormatFlags.NoPadding);
         }
         var rows = new List<(string, string, string, string)>();
         // Reads the bar's message ring newest first and keeps only lines that fit a known kind.
@@ -1739,13 +1735,13 @@ internal sealed class SettingsForm : Form
     private void Step(double x, double y, double w, double h, int no, bool done)
     {
         Box(x, y, w, h, "#fbf1d6", "#b8884a", r: 10);
-        G!.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        G!.SmoothingMode = SmoothingMode.AntiAlias;
         var c = new Rectangle(S(x + 14), S(y + 16), S(30), S(30));
-        using (var b = new SolidBrush(Misazo.Art.Pix.Hex(done ? "#2e9a4a" : "#8e3516"))) G!.FillEllipse(b, c);
-        using (var p = new Pen(Misazo.Art.Pix.Hex("#5a1c0a"), (float)Math.Max(1, S(1)))) G!.DrawEllipse(p, c);
+        using (var b = new SolidBrush(Pix.Hex(done ? "#2e9a4a" : "#8e3516"))) G!.FillEllipse(b, c);
+        using (var p = new Pen(Pix.Hex("#5a1c0a"), Math.Max(1, S(1)))) G!.DrawEllipse(p, c);
         if (done)
         {
-            using var p = new Pen(Color.White, (float)Math.Max(2, S(3))) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round };
+            using var p = new Pen(Color.White, Math.Max(2, S(3))) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round };
             G!.DrawLines(p, new[] { new Point(S(x + 22), S(y + 31)), new Point(S(x + 27), S(y + 37)), new Point(S(x + 37), S(y + 25)) });
         }
         else Tx(x + 29, y + 31, no.ToString(), 10, true, "#ffffff", anchor: "center");
@@ -1786,7 +1782,7 @@ internal sealed class SettingsForm : Form
         y += 96;
 
         // The number of the experience step: 4 when the mana step is shown, 3 otherwise.
-        int S0 = 4;
+        int expStep = 4;
         if (HasMana)
         {
             // The mana step stretches down to 616 units.
@@ -1815,9 +1811,9 @@ internal sealed class SettingsForm : Form
             Tx(x0 + 280, ry + 16, "만", 10, true);
             Tx(x0 + 330, ry + 16, "무기", 10, true);
             var yi = (int)V["yong"];
-            if (yi < 0 || yi >= Misazo.Rules.YongNames.Length) yi = 0;
-            Dropdown(x0 + 380, ry, 258, Misazo.Rules.YongNames.ToList(), Misazo.Rules.YongNames[yi],
-                v => { V["yong"] = Math.Max(0, Array.IndexOf(Misazo.Rules.YongNames, v)); Render(); });
+            if (yi < 0 || yi >= Rules.YongNames.Length) yi = 0;
+            Dropdown(x0 + 380, ry, 258, Rules.YongNames.ToList(), Rules.YongNames[yi],
+                v => { V["yong"] = Math.Max(0, Array.IndexOf(Rules.YongNames, v)); Render(); });
             ry += 46;
             Tx(x0 + 58, ry + 16, "백호의희원'첨", 10, true);
             Tx(x0 + 180, ry + 16, "마지막 파티원 마력", 9, fill: "#6b4a2a");
@@ -1835,17 +1831,17 @@ internal sealed class SettingsForm : Form
                 else txt += $"  ·  '첨 {PartyCd(false):0.#}초 ({(PManaVal() > 0 ? "마지막 파티원 마력" : "파티원 마력을 안 적으면 내 마력")} ÷ 1만, 쓰다가 게임 글로 자동으로 맞춤)";
                 TxG(g, x0 + 58, ey, txt, 10, true, "#7e2410");
             });
-            y += h + 12; S0 = 4;
+            y += h + 12;
         }
         else
         {
             Box(x0, y, w, 64, "#2a1208", "#a8741e", 2, 10);
             Tx(x0 + 16, y + 32, "팁: 쿨타임 바는 메시지 창 영역과 겹치지 않는 곳에 두세요. 겹치면 글이 가려져 판정이 틀립니다.", 9, fill: "#fbe9bf");
-            y += 76; S0 = 3;
+            y += 76; expStep = 3;
         }
 
         bool expDone = _cfg.Raw["exp_region"] is JsonArray;
-        Step(x0, y, w, 84, S0, expDone);
+        Step(x0, y, w, 84, expStep, expDone);
         Tx(x0 + 58, y + 26, "경험치 영역 (사냥 효율 · 선택)", 11, true, "#3a1f0c");
         Tx(x0 + 58, y + 50, "경험치 통 옆 초록 숫자를 드래그해 지정하면 경험치 바 · 십억경 개수 · ▶/■ 사냥 효율이 바에 보입니다.", 8, fill: "#6b4a2a");
         Tx(x0 + w - 300, y + 42, expDone ? "지정됨" : "아직 안 함", 10, true, expDone ? "#2e7a2e" : "#a04020", anchor: "center");
@@ -1893,7 +1889,7 @@ internal sealed class SettingsForm : Form
     private void TabHunt(double x0, double y0, double w)
     {
         Tx(x0, y0 + 10, "사냥 효율", 14, true, "#5a1c0a");
-        Tx(x0, y0 + 34, $"사냥을 끝내면 결과가 바로 아래 기록에 저장됩니다 (최근 {10}개만 보관).", 8, fill: "#6b4a2a");
+        Tx(x0, y0 + 34, $"사냥을 끝내면 결과가 바로 아래 기록에 저장됩니다 (최근 {ExpTracker.HuntLogMax}개만 보관).", 8, fill: "#6b4a2a");
 
         var yH = y0 + 56;
         Box(x0, yH, w, 150, "#fbf1d6", "#b8884a", r: 10);
@@ -1920,7 +1916,7 @@ internal sealed class SettingsForm : Form
 
         var yT = yH + 164;
         // The last ten records, newest first.
-        var log = (_cfg.Raw["hunt_log"] as JsonArray)?.OfType<JsonObject>().TakeLast(10).Reverse().ToList() ?? new List<JsonObject>();
+        var log = (_cfg.Raw["hunt_log"] as JsonArray)?.OfType<JsonObject>().TakeLast(ExpTracker.HuntLogMax).Reverse().ToList() ?? new List<JsonObject>();
         var hLog = 702 - yT;
         Box(x0, yT, w, hLog, "#fbf1d6", "#b8884a", r: 10);
         Tx(x0 + 16, yT + 22, "최근 사냥 기록", 11, true, "#3a1f0c");
@@ -1936,7 +1932,7 @@ internal sealed class SettingsForm : Form
         var ys = yT + 54;
         foreach (var (l, c) in new[] { ("끝난 때", 16), ("사냥 시간", 200), ("번 경험치", 330), ("십억경", 470), ("시간당 경험치", 570) })
             Tx(x0 + c, ys, l, 9, true, "#6b4a2a");
-        using (var p = new Pen(Art.Pix.Hex("#b8884a"))) G!.DrawLine(p, S(x0 + 12), S(ys + 14), S(x0 + w - 12), S(ys + 14));
+        using (var p = new Pen(Pix.Hex("#b8884a"))) G!.DrawLine(p, S(x0 + 12), S(ys + 14), S(x0 + w - 12), S(ys + 14));
         if (log.Count == 0)
         {
             Tx(x0 + 16, ys + 44, "아직 기록이 없습니다. 바의 ▶ (또는 단축키)로 시작하고 ■ 로 끝내면 여기에 쌓입니다.", 9, fill: "#6b4a2a");
@@ -1949,7 +1945,7 @@ internal sealed class SettingsForm : Form
         {
             var r = log[i];
             var yy = ys + 34 + i * 30;
-            if (i % 2 == 0) using (var sb = new SolidBrush(Art.Pix.Hex("#f1dcae"))) G!.FillRectangle(sb, Rectangle.FromLTRB(S(x0 + 10), S(yy - 14), S(x0 + w - 10), S(yy + 14)));
+            if (i % 2 == 0) using (var sb = new SolidBrush(Pix.Hex("#f1dcae"))) G!.FillRectangle(sb, Rectangle.FromLTRB(S(x0 + 10), S(yy - 14), S(x0 + w - 10), S(yy + 14)));
             bool b = Settings.Num(r["rate"]) == best && best > 0;
             var fill = b ? "#8e3516" : CInk;
             // The end time is preferred, falling back to the date field.
@@ -2055,10 +2051,9 @@ internal sealed class SettingsForm : Form
             double cw = 30 + 13 * nm.Length;
             Box(x, cy - 12, cw, 24, inc ? "#fff3d0" : "#e6dcc6", inc ? "#8e3516" : "#b8a888", inc ? 2 : 1, 12);
             Tx(x + cw / 2, cy, (inc ? "● " : "") + nm, 8, inc, inc ? "#8e3516" : "#9a8a6a", anchor: "center");
-            var name = nm;
             // Remove returns false when the name was absent, so each click toggles the name in or
             // out.
-            Clickable(Rs(x, cy - 12, cw, 24), () => { if (!store.Remove(name)) store.Add(name); Render(); });
+            Clickable(Rs(x, cy - 12, cw, 24), () => { if (!store.Remove(nm)) store.Add(nm); Render(); });
             x += cw + 6;
         }
     }
@@ -2110,12 +2105,12 @@ internal sealed class SettingsForm : Form
         my += 22 + nrow * 122 + 14;
         // The selected skill's position, or -1 when nothing is selected or the skill is no longer
         // on a key.
-        var e = list.IndexOf(_ordSel);
+        var pos = list.IndexOf(_ordSel);
         Box(x0, my, w, 96, "#fbf1d6", "#b8884a", r: 10);
-        Tx(x0 + 18, my + 24, e >= 0 ? $"고른 스킬: {N(Sk[_ordSel])} ({e + 1}번째)" : "옮길 스킬을 위에서 눌러 고르세요",
-            10, true, e >= 0 ? "#8e3516" : "#6b4a2a");
+        Tx(x0 + 18, my + 24, pos >= 0 ? $"고른 스킬: {N(Sk[_ordSel])} ({pos + 1}번째)" : "옮길 스킬을 위에서 눌러 고르세요",
+            10, true, pos >= 0 ? "#8e3516" : "#6b4a2a");
         double bx = x0 + 18, byy = my + 48;
-        if (e >= 0)
+        if (pos >= 0)
         {
             int cur = _ordSel;
             Button(bx, byy, 120, 32, "맨 앞으로", () => OrdMove(cur, 0), UiArt.Plaque.Regular, 9); bx += 132;
@@ -2447,7 +2442,7 @@ internal sealed class SettingsForm : Form
         // The source and destination rectangles are the same, so the bitmap maps pixel for pixel
         // onto the client area.
         g.DrawImage(_bg, e.ClipRectangle, e.ClipRectangle, GraphicsUnit.Pixel);
-        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        g.SmoothingMode = SmoothingMode.AntiAlias;
         foreach (var draw in _live) draw(g);
         var d = _drag;
         if (d != null && d.On)
@@ -2457,7 +2452,7 @@ internal sealed class SettingsForm : Form
             // frame.
             if (t != null && t != "trash" && (_kcells.TryGetValue(t, out var r) || _ocells.TryGetValue(t, out r)))
             {
-                using var pen = new Pen(Art.Pix.Hex("#ffe08a"), (float)Math.Max(2, S(3)));
+                using var pen = new Pen(Pix.Hex("#ffe08a"), Math.Max(2, S(3)));
                 g.DrawRectangle(pen, r);
             }
             if (d.Ghost != null)

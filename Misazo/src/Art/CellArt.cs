@@ -54,18 +54,18 @@ public static class CellArt {
     /// </summary>
     static CellArt(){try{using var os=typeof(CellArt).Assembly.GetManifestResourceStream("icons.json")!;var j=System.Text.Json.Nodes.JsonNode.Parse(os)!;
         _iconSize=(int)j["size"]!;AppIconB64=(string)j["app_icon"]!;SibIconB64=(string)j["sib_icon"]!;foreach(var kv in j["stars"]!.AsObject())_stars[kv.Key]=(int)kv.Value!;
-        foreach(var kv in j["icons"]!.AsObject()){using var ms=new System.IO.MemoryStream(System.Convert.FromBase64String((string)kv.Value!["png"]!));using var bm=new Bitmap(ms);_icons[kv.Key]=(new Bitmap(bm),(bool)kv.Value!["opaque"]!);}
+        foreach(var kv in j["icons"]!.AsObject()){using var ms=new System.IO.MemoryStream(Convert.FromBase64String((string)kv.Value!["png"]!));using var bm=new Bitmap(ms);_icons[kv.Key]=(new Bitmap(bm),(bool)kv.Value!["opaque"]!);}
         }catch{}
         // This try is separate from the first one, so pixel icons still load when icons.json
         // fails.
         try{using var ps=typeof(CellArt).Assembly.GetManifestResourceStream("icons_pixel.json")!;var jp=System.Text.Json.Nodes.JsonNode.Parse(ps)!;
-        foreach(var kv in jp["icons"]!.AsObject()){using var ms=new System.IO.MemoryStream(System.Convert.FromBase64String((string)kv.Value!));using var bm=new Bitmap(ms);_pixel[kv.Key]=new Bitmap(bm);}
+        foreach(var kv in jp["icons"]!.AsObject()){using var ms=new System.IO.MemoryStream(Convert.FromBase64String((string)kv.Value!));using var bm=new Bitmap(ms);_pixel[kv.Key]=new Bitmap(bm);}
         }catch{}}
     public static bool HasPixel(string n)=>_pixel.ContainsKey(n);
     /// <summary>
     /// Uses the same copy idiom as the constructor. The caller owns the returned bitmap.
     /// </summary>
-    public static Bitmap FromB64(string b64){using var ms=new System.IO.MemoryStream(System.Convert.FromBase64String(b64));using var bm=new Bitmap(ms);return new Bitmap(bm);}
+    public static Bitmap FromB64(string b64){using var ms=new System.IO.MemoryStream(Convert.FromBase64String(b64));using var bm=new Bitmap(ms);return new Bitmap(bm);}
     /// <summary>
     /// Null results are cached too, so a failed load is not tried again for the same key.
     /// </summary>
@@ -79,7 +79,7 @@ public static class CellArt {
         // Fits the file inside size×size and keeps its aspect ratio. For a 200×100 file at size
         // 40: sc0=min(0.2,0.4)=0.2, giving 40×20, which is centred at (0,10) on a transparent
         // square.
-        if(s.Img!=""&&System.IO.File.Exists(s.Img)){using var full=new Bitmap(s.Img);var sc0=System.Math.Min((double)size/full.Width,(double)size/full.Height);int ew=System.Math.Max(1,(int)(full.Width*sc0)),eh=System.Math.Max(1,(int)(full.Height*sc0));
+        if(s.Img!=""&&System.IO.File.Exists(s.Img)){using var full=new Bitmap(s.Img);var sc0=Math.Min((double)size/full.Width,(double)size/full.Height);int ew=Math.Max(1,(int)(full.Width*sc0)),eh=Math.Max(1,(int)(full.Height*sc0));
             using var copy=new Bitmap(full);using var src=Pix.Resize(copy,ew,eh,false);var full2=Pix.New(size,size);using(var g=Graphics.FromImage(full2))g.DrawImage(src,(size-ew)/2,(size-eh)/2,ew,eh);
             // The icon is flagged opaque only if every pixel of the resized image has alpha 255.
             // The transparent padding of full2 is not checked.
@@ -91,7 +91,7 @@ public static class CellArt {
     /// <summary>
     /// Asks for the icon at _iconSize, so it shares cache entries with any Render at that size.
     /// </summary>
-    public static Bitmap? EffectRaw(SkillLook s){var e=Effect(s,_iconSize);return e==null?null:e.Value.Item1;}
+    public static Bitmap? EffectRaw(SkillLook s){var e=Effect(s,_iconSize);return e?.Item1;}
     /// <summary>
     /// Draws at 3× with K=3 as the stroke scale, and passes the final size so that Effect is cached
     /// per displayed size. The caller owns the result. A cdstep of -1 means greyed out with no
@@ -118,26 +118,26 @@ public static class CellArt {
             // vertices 36° apart, starting straight up and alternating between the full radius and
             // 0.45 of it.
             if(_stars.TryGetValue(s.N,out var nst)){var st=S*0.075;for(int i=0;i<nst;i++){double cx=S*0.88-i*st*2.25,cy=S*0.13;var pts=new PointF[10];for(int k=0;k<10;k++){double ang=(-90+k*36)*Math.PI/180,rr=k%2==0?st:st*0.45;pts[k]=new((float)(cx+rr*Math.Cos(ang)),(float)(cy+rr*Math.Sin(ang)));}
-                    using var fb=new SolidBrush(Color.FromArgb(255,220,90));using var so=new Pen(Color.FromArgb(70,35,5),Math.Max(1,K)){LineJoin=System.Drawing.Drawing2D.LineJoin.Round};g.FillPolygon(fb,pts);g.DrawPolygon(so,pts);}}
+                    using var fb=new SolidBrush(Color.FromArgb(255,220,90));using var so=new Pen(Color.FromArgb(70,35,5),Math.Max(1,K)){LineJoin=LineJoin.Round};g.FillPolygon(fb,pts);g.DrawPolygon(so,pts);}}
             // The letter is drawn only when there is no icon: s.G if set, else the first character
             // of the name, else "?".
             if(eff==null){var let=s.G!=""?s.G:(s.N.Length>0?s.N.Substring(0,1):"?");Pix.Outlined(g,S/2.0,S*0.42,let,S*0.44,Color.FromArgb(252,246,232),Color.FromArgb(30,16,8),K,null,FontStyle.Bold);}
         }
-        // half is the 0.28 Pix.Scale copy that fills the disc during cooldown.
-        if(!ready){var half=Pix.Scale(img,0.28);
-            if(cdstep<0){img.Dispose();img=half;}   // 기본: 처음부터 회색톤
+        // dark is the 0.28 Pix.Scale copy that fills the disc during cooldown.
+        if(!ready){var dark=Pix.Scale(img,0.28);
+            if(cdstep<0){img.Dispose();img=dark;}   // 기본: 처음부터 회색톤
             else{ // CD 중에만 동그라미채움
             // Gives the cooldown progress fraction. cdstep 12 gives 12/48 = 0.25, and values past
             // CdSteps clamp to 1.
             double frac=Math.Clamp(cdstep/(double)CdSteps,0,1);
-            // The 0.8 copy becomes the base, and the sweep of half is drawn over it. At frac 0
+            // The 0.8 copy becomes the base, and the sweep of dark is drawn over it. At frac 0
             // only this base shows.
             var outer=Pix.Scale(img,0.8);img.Dispose();
             if(frac>0){using var g=Graphics.FromImage(outer);
-                // When frac is nearly 1, the whole half is drawn with no pie clip.
-                if(frac>=0.999)g.DrawImage(half,0,0,S,S);
-                else{using var path=new GraphicsPath();float start=(float)(-90+360*(1-frac));path.AddPie(S/2f-S,S/2f-S,2*S,2*S,start,270-start);g.SetClip(path);g.DrawImage(half,0,0,S,S);}}
-            half.Dispose();img=outer;}
+                // When frac is nearly 1, all of dark is drawn with no pie clip.
+                if(frac>=0.999)g.DrawImage(dark,0,0,S,S);
+                else{using var path=new GraphicsPath();float start=(float)(-90+360*(1-frac));path.AddPie(S/2f-S,S/2f-S,2*S,2*S,start,270-start);g.SetClip(path);g.DrawImage(dark,0,0,S,S);}}
+            dark.Dispose();img=outer;}
         }
         using(var g=Pix.G(img)){
             // The bottom 40% gets a dark ramp whose alpha rises from 0 to about 225 on a 0.8 power
@@ -190,7 +190,7 @@ public static class CellArt {
         double fs=S*(hk.Length<=2?0.2:0.16);while(fs>S*0.1&&Pix.TextLen(hk,fs,null,FontStyle.Bold)>S*0.6)fs-=K;
         // The tab is 0.25S tall and at least as wide, widening to the text plus 0.1S. It sits 4.5%
         // in from the top-left.
-        double tw=Pix.TextLen(hk,fs,null,FontStyle.Bold);var pad=(int)(S*0.25);int w=Math.Max(pad,(int)(tw+S*0.1)),h=pad;int x=(int)(S*0.045),y=x;
+        double tw=Pix.TextLen(hk,fs,null,FontStyle.Bold);var tabH=(int)(S*0.25);int w=Math.Max(tabH,(int)(tw+S*0.1)),h=tabH;int x=(int)(S*0.045),y=x;
         using var g=Pix.G(img,true);Pix.FillRR(g,x,y,x+w,y+h,(int)(h*0.32),Color.FromArgb(225,92,94,102));
         Pix.StrokeRR(g,x,y,x+w,y+h,(int)(h*0.32),Color.FromArgb(205,208,214),Math.Max(1,K));
         Pix.Outlined(g,x+w/2.0,y+h/2.0+K*0.2,hk,fs,ready?Color.White:Color.FromArgb(205,205,205),Color.FromArgb(30,30,36),Math.Max(1,K),null,FontStyle.Bold);
@@ -230,13 +230,13 @@ public static class CellArt {
     static void DrawDragon(Bitmap img,int K,int phase,bool ready){int S=img.Width;var per=Perimeter(S,S*0.03,S*0.14);int N=per.Length;
         double ld=ready?1.0:0.45;int bd=Math.Max(3*K,S/14);
         using var g=Pix.G(img,true);
-        Pix.StrokeRR(g,K,K,S-1-K,S-1-K,bd,Dim(GoldL,ld),(int)(GlowSec*K));
+        Pix.StrokeRR(g,K,K,S-1-K,S-1-K,bd,Dim(GoldL,ld),(int)(1.6*K));
         Pix.StrokeRR(g,3*K,3*K,S-1-3*K,S-1-3*K,Math.Max(1,bd-2*K),Dim(GoldD,ld),(int)(1.2*K));
         double pmg=S*0.085,basem=S*0.075;
         foreach(var(cx,cy,rot,sgn)in new[]{(pmg,pmg,3.14159,-1.0),(S-pmg,pmg,0,1.0),(pmg,S-pmg,3.14159,1.0),(S-pmg,S-pmg,0,-1.0)}){
             var pts=Spiral(cx,cy,basem,rot,sgn,1.35,30);
             using(var p1=new Pen(Color.FromArgb(40,20,6),(float)(K*2.6)){LineJoin=LineJoin.Round,StartCap=LineCap.Round,EndCap=LineCap.Round})g.DrawLines(p1,pts);
-            using(var p2=new Pen(Dim(GoldL,ld),(float)(int)(K*1.5)){LineJoin=LineJoin.Round})g.DrawLines(p2,pts);}
+            using(var p2=new Pen(Dim(GoldL,ld),(int)(K*1.5)){LineJoin=LineJoin.Round})g.DrawLines(p2,pts);}
         // The head moves one lap per DragonSteps phases: with N=480, phase 9 gives 9/36·480 = 120.
         // The trail is 16% of the points (76), shrinking and fading behind the head. The double
         // modulo keeps negative indices in range.
@@ -259,13 +259,13 @@ public static class CellArt {
         double t=step/(double)(GlowSteps-1);double env=t<0.75?1.0:Math.Max(0,(1-t)/0.25);
         // head covers 2N points over the animation, which is two laps. Each comet is 28% of the
         // perimeter long.
-        int head=(int)(t*2*N);int L=(int)(N*0.28);
+        int head=(int)(t*GlowLaps*N);int L=(int)(N*0.28);
         Color cc=Color.FromArgb(Math.Min(255,tc.R+60),Math.Min(255,tc.G+60),Math.Min(255,tc.B+60));
         using(var g=Pix.G(big,true)){
             // Draws two comets half a lap apart. The loop goes from tail to head, so the brightest
             // dots land on top. Alpha follows f^1.6, the radius grows from 2.4 to 9.6, and the
             // colour whitens by f³.
-            foreach(int off in new[]{0,N/2}){int h0=(head+off)%N;for(int tt=L;tt>=0;tt--){var p=per[((h0-tt)%N+N)%N];double f=1-tt/(double)L;int al=(int)(255*Math.Pow(f,GlowSec)*env);double rr=3*(0.8+2.4*f);double w=f*f*f;
+            foreach(int off in new[]{0,N/2}){int h0=(head+off)%N;for(int tt=L;tt>=0;tt--){var p=per[((h0-tt)%N+N)%N];double f=1-tt/(double)L;int al=(int)(255*Math.Pow(f,1.6)*env);double rr=3*(0.8+2.4*f);double w=f*f*f;
                 Ellipse(g,p.Item1,p.Item2,rr,Color.FromArgb(al,(int)(cc.R+(255-cc.R)*w),(int)(cc.G+(255-cc.G)*w),(int)(cc.B+(255-cc.B)*w)));}}
             // Adds a warm flash over the whole button that fades out during the first 12% of the
             // animation.
@@ -316,20 +316,20 @@ public static class CellArt {
         int ns=(col=="red")?8:4;
         // Sparkle i sits at fraction t+i/ns of the perimeter, so the sparkles stay evenly spaced
         // and together make one lap per cycle.
-        using(var g=Pix.G(tin,true)){for(int i=0;i<ns;i++){var p=per[(int)(((t+i/(double)ns)*N))%N];
+        using(var g=Pix.G(tin,true)){for(int i=0;i<ns;i++){var p=per[(int)((t+i/(double)ns)*N)%N];
             // Each sparkle's size and alpha oscillate twice per cycle, and each is offset in phase
             // by 0.37 from the last.
             double osc=0.5+0.5*Math.Sin((t*2+i*0.37)*2*Math.PI);double len=B*(0.08+0.07*osc);int a=(int)(255*(0.5+0.5*osc));
             var lc=StarLine.GetValueOrDefault(col,Color.FromArgb(255,250,210));
             var dc=StarDot.GetValueOrDefault(col,Color.FromArgb(255,255,235));
-            using var cp=new Pen(Color.FromArgb(a,lc),Math.Max(1,3));
+            using var cp=new Pen(Color.FromArgb(a,lc),3);
             g.DrawLine(cp,(float)(p.Item1-len),(float)p.Item2,(float)(p.Item1+len),(float)p.Item2);g.DrawLine(cp,(float)p.Item1,(float)(p.Item2-len),(float)p.Item1,(float)(p.Item2+len));
             Ellipse(g,p.Item1,p.Item2,3*(1.2+osc),Color.FromArgb(a,dc));}
-            if(col=="jade"){int ins=(int)(B*0.14);using var je=new Pen(Color.FromArgb((int)(70+80*env),170,255,225),Math.Max(2,6));g.DrawEllipse(je,ins,ins,B-2*ins,B-2*ins);
-                using var jp=new Pen(Color.FromArgb((int)(40+50*env),120,240,200),Math.Max(1,3));g.DrawEllipse(jp,ins+12,ins+12,B-2*ins-24,B-2*ins-24);
+            if(col=="jade"){int ins=(int)(B*0.14);using var je=new Pen(Color.FromArgb((int)(70+80*env),170,255,225),6);g.DrawEllipse(je,ins,ins,B-2*ins,B-2*ins);
+                using var jp=new Pen(Color.FromArgb((int)(40+50*env),120,240,200),3);g.DrawEllipse(jp,ins+12,ins+12,B-2*ins-24,B-2*ins-24);
                 // The band's left x moves with t across the button, starting well to the left of
                 // it.
-                int sx=(int)(((t*GlowSec)-0.3)*B*2)-B;using var sb=new SolidBrush(Color.FromArgb(60,220,255,240));g.FillPolygon(sb,new[]{new Point(sx,B),new Point(sx+B/5,B),new Point(sx+B+B/5,0),new Point(sx+B,0)});}
+                int sx=(int)((t*1.6-0.3)*B*2)-B;using var sb=new SolidBrush(Color.FromArgb(60,220,255,240));g.FillPolygon(sb,new[]{new Point(sx,B),new Point(sx+B/5,B),new Point(sx+B+B/5,0),new Point(sx+B,0)});}
         }
         // The rings and sparkles go on top of the tinted copy.
         using(var g=Graphics.FromImage(big))g.DrawImage(tin,0,0,B,B);
@@ -368,15 +368,15 @@ public static class CellArt {
             // Clips to the rim ring only, so the 2× layer leaves the inner area empty apart from
             // the outline strokes.
             using(var lc=new Region(new Rectangle(0,0,w*SS,h*SS))){lc.Exclude(new Rectangle(t*SS,t*SS,(w-2*t)*SS,(h-2*t)*SS));g.SetClip(lc,CombineMode.Replace);}
-            g.InterpolationMode=System.Drawing.Drawing2D.InterpolationMode.Bilinear;g.DrawImage(lo,0,0,w*SS,h*SS);
+            g.InterpolationMode=InterpolationMode.Bilinear;g.DrawImage(lo,0,0,w*SS,h*SS);
             // The top-left trapezoid is lightened at alpha 175, and the bottom-right one is
             // darkened at alpha 200.
             using(var b1=new SolidBrush(Pix.A(Pix.Sc(baseC,1.6,20),175)))g.FillPolygon(b1,new[]{new Point(0,0),new Point(w*SS,0),new Point((w-t)*SS,t*SS),new Point(t*SS,t*SS),new Point(t*SS,(h-t)*SS),new Point(0,h*SS)});
             using(var b2=new SolidBrush(Pix.A(Pix.Sc(baseC,0.38),200)))g.FillPolygon(b2,new[]{new Point(w*SS,h*SS),new Point(0,h*SS),new Point(t*SS,(h-t)*SS),new Point((w-t)*SS,(h-t)*SS),new Point((w-t)*SS,t*SS),new Point(w*SS,0)});
             g.ResetClip();
-            int Ss=Math.Max(1,(int)Math.Round(1.3*SS));
-            using(var p1=new Pen(Color.FromArgb(36,18,6),Ss/2+1))g.DrawRectangle(p1,t*SS-Ss/2,t*SS-Ss/2,w*SS-1-2*t*SS+Ss,h*SS-1-2*t*SS+Ss);
-            using(var p2=new Pen(Color.FromArgb(28,14,4),Ss))g.DrawRectangle(p2,Ss/2f,Ss/2f,w*SS-Ss,h*SS-Ss);}
+            int sw=Math.Max(1,(int)Math.Round(1.3*SS));
+            using(var p1=new Pen(Color.FromArgb(36,18,6),sw/2+1))g.DrawRectangle(p1,t*SS-sw/2,t*SS-sw/2,w*SS-1-2*t*SS+sw,h*SS-1-2*t*SS+sw);
+            using(var p2=new Pen(Color.FromArgb(28,14,4),sw))g.DrawRectangle(p2,sw/2f,sw/2f,w*SS-sw,h*SS-sw);}
         // overlay at full res so the inlay shows its own material, not cloned from the art
         var img=Pix.New(w,h);
         using(var g=Pix.G(img,true)){

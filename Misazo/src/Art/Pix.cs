@@ -287,7 +287,7 @@ public static partial class Pix
         // fallback family is used with the same style choice.
         string name = weight == "bold" ? "Noto Sans KR" : weight == "reg" ? "Noto Sans KR Medium" : UiLightName;
         var f = c?.Families.FirstOrDefault(x => x.Name == name);
-        return f is null ? (Family("Malgun Gothic"), weight == "bold" ? FontStyle.Bold : FontStyle.Regular) : (f, weight == "bold" ? FontStyle.Bold : FontStyle.Regular);
+        return (f ?? Family("Malgun Gothic"), weight == "bold" ? FontStyle.Bold : FontStyle.Regular);
     }
 
     /// <summary>Family name of the UI font (bundled or fallback).</summary>
@@ -307,8 +307,7 @@ public static partial class Pix
         using var bm = new Bitmap(1, 1);
         using var gg = Graphics.FromImage(bm);
         gg.TextRenderingHint = TextRenderingHint.AntiAlias;
-        var sz = gg.MeasureString(s, f, PointF.Empty, StringFormat.GenericTypographic);
-        return sz.Width;
+        return gg.MeasureString(s, f, PointF.Empty, StringFormat.GenericTypographic).Width;
     }
 
     public static void Outlined(Graphics g, double cx, double cy, string s, double px, Color fill, Color stroke, double sw, FontFamily fam = null, FontStyle st = GameStyle)
@@ -341,7 +340,7 @@ public static partial class Pix
     {
         // Smoothstep easing (3t² - 2t³) gives flat slopes at the grid points, which hides the cell
         // seams.
-        static double sx(double bb) => bb * bb * (3 - 2 * bb);
+        static double Smooth(double t) => t * t * (3 - 2 * t);
         // All octaves draw from one seeded generator in a fixed order. The same seed and size
         // always give the same field, but changing the octave table shifts every later value.
         var rnd = new Random(seed);
@@ -383,7 +382,7 @@ public static partial class Pix
                     double fx = (xx + 0.5) * gw / w - 0.5, fy = (yy + 0.5) * gh / h - 0.5;
                     int x0 = (int)Math.Floor(fx), y0 = (int)Math.Floor(fy);
                     double tx = fx - x0, ty = fy - y0;
-                    tx = sx(tx); ty = sx(ty);
+                    tx = Smooth(tx); ty = Smooth(ty);
                     field[yy, xx] += (G(y0, x0) * (1 - tx) + G(y0, x0 + 1) * tx) * (1 - ty)
                                    + (G(y0 + 1, x0) * (1 - tx) + G(y0 + 1, x0 + 1) * tx) * ty;
                 }

@@ -108,8 +108,8 @@ namespace Misazo.Art {
             // The polynomial is evaluated on |x| and the sign is restored at the end, because erf
             // is odd; the result approaches ±1 as |x| grows.
             double a = 1.0 / (1.0 + 0.3275911 * Math.Abs(x));
-            double y = 1.0 - (((((1.061405429 * a + (-1.453152027)) * a + 1.421413741) * a
-                                 + (-0.284496736)) * a + 0.254829592) * a) * Math.Exp(-x * x);
+            double y = 1.0 - (((((1.061405429 * a - 1.453152027) * a + 1.421413741) * a
+                                 - 0.284496736) * a + 0.254829592) * a) * Math.Exp(-x * x);
             return x >= 0 ? y : -y;
         }
         /// <summary>1-D 가장자리 근사: sigma>0 → erf 차(가우시안 번짐), 아니면 0/1 사각.</summary>
@@ -219,7 +219,7 @@ namespace Misazo.Art {
                     for (int x = 0; x < w; x++) {
                         // The edge weight is remapped so brightness never drops below 55%: e 0 →
                         // 0.55, e 0.5 → 0.775, e 1 → 1. Only the three colour bytes are scaled.
-                        double e = ex[x] * ey[y]; e = e + (1 - e) * 0.55; int i = (y * w + x) * 4;
+                        double e = ex[x] * ey[y]; e += (1 - e) * 0.55; int i = (y * w + x) * 4;
                         for (int q = 0; q < 3; q++) cp.P[i + q] = (byte)(cp.P[i + q] * e);
                     }
                 return cp.ToBitmap();
@@ -299,8 +299,8 @@ namespace Misazo.Art {
                         int w1 = Math.Max(1, (int)Math.Round(1.3 * K * 2));
                         if (t >= 4) {
                             int ht = T / 2;
-                            RectOutline(g, ht, ht, W - 1 - ht, H - 1 - ht, Pix.A(Pix.Sc(baseC, .45, 0), 150), Math.Max(1, 2));
-                            RectOutline(g, ht + 2, ht + 2, W - 1 - ht - 2, H - 1 - ht - 2, Pix.A(Pix.Sc(baseC, 1.5, 20), 90), Math.Max(1, 1));
+                            RectOutline(g, ht, ht, W - 1 - ht, H - 1 - ht, Pix.A(Pix.Sc(baseC, .45, 0), 150), 2);
+                            RectOutline(g, ht + 2, ht + 2, W - 1 - ht - 2, H - 1 - ht - 2, Pix.A(Pix.Sc(baseC, 1.5, 20), 90), 1);
                         }
                         // A dark line is centred on the inner border edge and another traces the
                         // outer edge, both written with SourceCopy.
@@ -320,12 +320,12 @@ namespace Misazo.Art {
                                 (T*.95, H-T*.95, 2.36, -1.0), (W-T*.95, H-T*.95, .79, 1.0) };
                             foreach (var (cx, cy, rot, sgn) in corners) {
                                 var pts = Spiral(cx, cy, T * 1.05, rot, sgn, turns: 1.35, n: 40);
-                                using (var p1 = new Pen(Color.FromArgb(36, 18, 6), (float)Math.Max(2, (int)(2.6 * K * 2))) { LineJoin = LineJoin.Round })
+                                using (var p1 = new Pen(Color.FromArgb(36, 18, 6), Math.Max(2, (int)(2.6 * K * 2))) { LineJoin = LineJoin.Round })
                                     g.DrawLines(p1, pts);
-                                using (var p2 = new Pen(Gold, (float)Math.Max(1, (int)(1.3 * K * 2))) { LineJoin = LineJoin.Round })
+                                using (var p2 = new Pen(Gold, Math.Max(1, (int)(1.3 * K * 2))) { LineJoin = LineJoin.Round })
                                     g.DrawLines(p2, pts);
                                 using (var bp = new SolidBrush(GoldL))
-                                    g.FillEllipse(bp, (float)(cx - 3.2), (float)(cy - 3.2), (float)6.4, (float)6.4);
+                                    g.FillEllipse(bp, (float)(cx - 3.2), (float)(cy - 3.2), 6.4f, 6.4f);
                             }
                         }
                     }
@@ -345,9 +345,9 @@ namespace Misazo.Art {
                                     // The inner shadow spans 2t rows, with alpha falling from 70:
                                     // t 3 gives 6 rows at 70, 59, 47, 35, 24, 12.
                                     int sh = Math.Max(2, t * 2);
-                                    for (int dx = 0; dx < sh; dx++)
-                                        using (var pn = new Pen(Color.FromArgb(Math.Max(0, 70 - dx * 70 / sh), 0, 0, 0)))
-                                            g2.DrawLine(pn, 0, dx, cw, dx);
+                                    for (int dy = 0; dy < sh; dy++)
+                                        using (var pn = new Pen(Color.FromArgb(Math.Max(0, 70 - dy * 70 / sh), 0, 0, 0)))
+                                            g2.DrawLine(pn, 0, dy, cw, dy);
                                 }
                             }
                             g.DrawImageUnscaled(fb, t, t);
@@ -586,11 +586,11 @@ namespace Misazo.Art {
         public static Bitmap BaramBox(int w, int h, Color top, Color bot, double r, double u) {
             return Memo($"baram|{w}|{h}|{C(top)}|{C(bot)}|{r}|{u}", () => {
                 // Drawn at four times size and shrunk at the end; both sides are floored at 1.
-                int pad = 4, W = Math.Max(1, w) * pad, H = Math.Max(1, h) * pad;
+                int SS = 4, W = Math.Max(1, w) * SS, H = Math.Max(1, h) * SS;
                 using (var bm = Pix.New(W, H)) {
                     using (var g = Pix.G(bm)) {
                         // Corner radius is r·u scaled by 4, truncated and at least 1.
-                        double rr = Math.Max(1, (int)(r * u * pad));
+                        double rr = Math.Max(1, (int)(r * u * SS));
                         // The gradient rectangle reaches one pixel beyond the box at each end, so
                         // the top and bottom rows take the end colours and not the brush's wrapped
                         // tiling.
@@ -610,7 +610,7 @@ namespace Misazo.Art {
                     return Pix.Resize(bm, Math.Max(1, w), Math.Max(1, h));
                 }
                 // Converts a size in u units to a pixel count at the 4× scale, never below 1.
-                int Px(double v) { return Math.Max(1, (int)Math.Round(v * u * pad)); }
+                int Px(double v) { return Math.Max(1, (int)Math.Round(v * u * SS)); }
             });
         }
         /// <summary>안티앨리어스 원(+상단 하이라이트).</summary>
@@ -643,15 +643,15 @@ namespace Misazo.Art {
             // tripled.
             return Memo($"rbox|{w}|{h}|{r}|{C(fill)}|{outline?.ToArgb():x}|{ow}", () => {
                 w = Math.Max(1, w); h = Math.Max(1, h);
-                const int pad = 3;
-                using (var bm = Pix.New(w * pad, h * pad)) {
+                const int SS = 3;
+                using (var bm = Pix.New(w * SS, h * SS)) {
                     using (var g = Pix.G(bm)) {
-                        double rr = Math.Max(1, (int)r) * pad;
-                        Pix.FillRR(g, 0, 0, w * pad - 1, h * pad - 1, rr, fill);
+                        double rr = Math.Max(1, (int)r) * SS;
+                        Pix.FillRR(g, 0, 0, w * SS - 1, h * SS - 1, rr, fill);
                         // An outline needs both a colour and a positive width; otherwise only the
                         // fill is drawn.
                         if (outline != null && ow > 0)
-                            Pix.StrokeRR(g, 0, 0, w * pad - 1, h * pad - 1, rr, outline.Value, ow * pad);
+                            Pix.StrokeRR(g, 0, 0, w * SS - 1, h * SS - 1, rr, outline.Value, ow * SS);
                     }
                     return Pix.Resize(bm, w, h);
                 }
@@ -689,8 +689,7 @@ namespace Misazo.Art {
                 using (var f = new Font(fam, (float)px, fstyle, GraphicsUnit.Pixel)) {
                     // The horizontal anchor is recomputed from the Font's own measurement, but the
                     // return value stays raw.
-                    var sz = g.MeasureString(s, f, PointF.Empty, StringFormat.GenericTypographic);
-                    float w = sz.Width;
+                    float w = g.MeasureString(s, f, PointF.Empty, StringFormat.GenericTypographic).Width;
                     tx = anchor[0] == 'm' ? x - w / 2f : (anchor[0] == 'r' ? x - w : x);
                     using (var br = new SolidBrush(col))
                         g.DrawString(s, f, br, (float)Math.Round(tx), (float)Math.Round(ty), StringFormat.GenericTypographic);
@@ -720,10 +719,10 @@ namespace Misazo.Art {
         public static float TextWidth(string s, double size, bool bold) {
             // Measuring at three times the pixel size and dividing by 3 reduces per-character
             // rounding error: size 10 → 14 px → measured at 42 px.
-            return PilLen(s, Math.Round(size * 1.35) * 3, bold ? "bold" : "light") / 3f;
+            return AdvLen(s, Math.Round(size * 1.35) * 3, bold ? "bold" : "light") / 3f;
         }
         /// <summary>글자별 정수 전진폭 합(뒤 공백 포함 측정, 캐시).</summary>
-        public static float PilLen(string s, double px, string weight) {
+        public static float AdvLen(string s, double px, string weight) {
             // Sums each character's rounded advance, so pair kerning is not reflected. Each UTF-16
             // unit is measured on its own, and an empty string gives 0.
             int a = 0;
@@ -751,7 +750,7 @@ namespace Misazo.Art {
             return a;
         }
         /// <summary>
-        /// Filled by PilLen under its own lock and never cleared.
+        /// Filled by AdvLen under its own lock and never cleared.
         /// </summary>
         static readonly Dictionary<(char, double, string), int> _adv = new Dictionary<(char, double, string), int>();
         /// <summary>
