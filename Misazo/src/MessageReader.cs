@@ -108,7 +108,7 @@ public static class MessageReader
         return Iou(ct, cc);
     }
 
-    // Best IoU of a template of width wid against the window of the line (rows a..b) ending at x1, scaled 22/h_line.
+    // Best IoU of a template of width wid against the window of the line (rows a..b) ending at x1, scaled 22/hLine.
     public static double TailScore(GrayImage m, int a, int b, int x1, int wid, string b64)
     {
         var tmpl = Tpl("tail" + wid, b64);
@@ -192,7 +192,7 @@ public static class MessageReader
         var rowMean = m.ResizeBox(1, m.Height).Data;       // per-row mean ink
         // With w=255 the gate is 2, so a row needs the mean of about two fully inked pixels; for
         // any w above 510 the gate stays at 1.
-        int gate = Math.Max(1, (int)(510.0 / w));         // v_min = 2.0 in 255-sum units
+        int gate = Math.Max(1, (int)(510.0 / w));         // a floor of 2.0 in 255-sum units
         // rows with ink form bands; a band of at least 9 rows is a line
         var bands = new List<(int a, int b)>();
         int? rs = null;

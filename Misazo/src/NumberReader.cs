@@ -16,7 +16,7 @@ namespace Misazo;
 public static class NumberReader
 {
     /// <summary>Python sum()과 같은 부동소수점 합산 — 바닐라 sum()의 원형(CPython float_sum): IEEE 덧셈 보정 항을 사용한다.</summary>
-    private static double PySum(IEnumerable<double> xs)
+    private static double NeumaierSum(IEnumerable<double> xs)
     {
         // Sums with a correction term c that collects the low-order bits each addition loses, so
         // template distances compare the same whatever order rounding would otherwise favour.
@@ -151,7 +151,7 @@ public static class NumberReader
                 (double s, string t)? best = null;
                 foreach (var (t, r) in Tp)
                 {
-                    double s = PySum(d.Zip(r, (a, b) => Math.Abs(a - b)));
+                    double s = NeumaierSum(d.Zip(r, (a, b) => Math.Abs(a - b)));
                     // On equal distance, the template whose character sorts lower ordinally wins.
                     // Repeated characters simply give that digit more than one shape.
                     if (best is null || s < best.Value.s || (s == best.Value.s && string.CompareOrdinal(t, best.Value.t) < 0)) best = (s, t);
